@@ -439,7 +439,7 @@ namespace JalvaTo.Data
         /// A new repository is built per call. Paths are relative to the given project folder.
         /// </summary>
         private static JsonRepository Repo(string projectPath)
-            => new(projectPath, @"harness\harness.jsonc", @"harness\harness.json");
+            => new(projectPath, @"harness/harness.jsonc", @"harness/harness.json");
 
         public static List<HarnessEntity> Load(string projectPath)
         {
@@ -463,8 +463,8 @@ namespace JalvaTo.Data
     /// </summary>
     public static class Json_HarnessWBS
     {
-        private const string FileName = @"harness\ADR.jsonc";
-        private const string OldFileName = @"harness\ADR.json";
+        private const string FileName = @"harness/ADR.jsonc";
+        private const string OldFileName = @"harness/ADR.json";
 
         public static List<HarnessWbsEntity> Load(string projectPath)
         {

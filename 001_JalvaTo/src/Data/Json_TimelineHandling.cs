@@ -42,7 +42,7 @@ namespace JalvaTo.Data
             string baseName = Path.GetFileNameWithoutExtension(reportFileName);
             // There is no older file name, so nothing is migrated. Callers guard blank names
             // before this is built.
-            return new JsonRepository(projectPath, $@"timeline\{HandlingFolderName}\{baseName}.json", null);
+            return new JsonRepository(projectPath, $@"timeline/{HandlingFolderName}/{baseName}.json", null);
         }
 
         public static TimelineHandlingEntity Load(string projectPath, string reportFileName)

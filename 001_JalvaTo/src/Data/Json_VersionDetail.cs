@@ -18,12 +18,12 @@ namespace JalvaTo.Data
         /// <summary>
         /// Saves always write this .jsonc path. The .json below is read only as a fallback.
         /// </summary>
-        private const string FileName = $@"timeline\SkillVersionDetail.jsonc";
+        private const string FileName = $@"timeline/SkillVersionDetail.jsonc";
 
         /// <summary>リポジトリ直下に置かれていた旧形式（プロジェクト対応前）</summary>
         private static readonly JsonRepository LegacyRepo = new JsonRepository("SkillVersionDetail.jsonc", "VersionDetail.json");
         
-        private const string OldFileName = $@"timeline\SkillVersionDetail.json";
+        private const string OldFileName = $@"timeline/SkillVersionDetail.json";
 
         /// <summary>
         /// プロジェクトフォルダの VersionDetail ファイルのパスを返す

@@ -1,5 +1,4 @@
 using System.Resources;
-using System.Windows.Controls;
 
 namespace JalvaTo.Tools
 {

@@ -1,7 +1,7 @@
 namespace JalvaTo.CLI;
 
 using JalvaTo.Tools;
-using JalvaTo.Tools.Messages;
+using static JalvaTo.Tools.Messages;
 
 using JalvaTo.Services.Common;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using JalvaTo.Data;
 using JalvaTo.Entities;
-using JalvaTo.Services.Log;
 
 namespace JalvaTo.Services.Common
 {

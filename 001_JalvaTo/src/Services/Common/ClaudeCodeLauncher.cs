@@ -6,7 +6,6 @@ using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using JalvaTo.Data;
 using JalvaTo.Entities;
-using JalvaTo.Services.Log;
 using JalvaTo.Tools;
 
 namespace JalvaTo.Services.Common

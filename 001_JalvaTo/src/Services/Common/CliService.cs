@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 using JalvaTo;
 using JalvaTo.Entities;
 using JalvaTo.Data;
-using JalvaTo.Tools.Messages;
+using static JalvaTo.Tools.Messages;
 
 namespace JalvaTo.Services.Common
 {
@@ -49,7 +49,7 @@ namespace JalvaTo.Services.Common
             string? templateName = null;
             string? targets = null;
 
-            // Only the two flags listed here take a value. Any token that does not start with
+            // Only the flags listed here take a value (--lang is read by Program.Main). Any token that does not start with
             // "--", "-" or "/" is taken as the project path, and the last such token wins. A flag
             // given as the final token with no value after it is ignored.
             for (int i = 0; i < args.Length; i++)
@@ -58,6 +58,8 @@ namespace JalvaTo.Services.Common
                     templateName = args[++i];
                 else if (args[i] == "--targets" && i + 1 < args.Length)
                     targets = args[++i];
+                else if (args[i] == "--lang" && i + 1 < args.Length)
+                    i++;
                 else if (!args[i].StartsWith("--") && !args[i].StartsWith("-") && !args[i].StartsWith("/"))
                     projectPath = args[i];
             }

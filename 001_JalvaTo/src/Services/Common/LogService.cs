@@ -30,7 +30,7 @@ public class LogService
         WriteLine($"{kbn}/{ope}:{msg}");
     }
 
-    public void LogCommand(string kbn, string ope, string cli, int? exitCode, string error)
+    public void LogCommand(string kbn, string ope, string cli, int? exitCode, string? error = null)
     {
         // A missing exit code is written as -1, the same value used when a process could not be
         // started.

@@ -56,7 +56,7 @@ public class OpenCodeService : IAgentLauncher
             return Task.CompletedTask;
         }
         var pcmd = AgentCommandBuilder.BuildProjectCommand(setting.ProjectFolderArg, projectPath, setting.SupportsWorkFolder);
-        var promptArgs = AgentCommandBuilder.BuildArgs(setting.PromptArg, skill: null, prompt: cmd.Body, sessionid: null);
+        var promptArgs = AgentCommandBuilder.BuildArgs(setting.PromptArg, null, cmd.Body, null);
         // ApplyOptions calls FindSetting again, so the options come from a second read of the
         // settings.
         LaunchOpenCode(ApplyOptions(pcmd.Args, promptArgs), "OpenSessionCommand", pcmd.WorkingDirectory);
@@ -76,7 +76,7 @@ public class OpenCodeService : IAgentLauncher
             return Task.CompletedTask;
         }
         var pcmd = AgentCommandBuilder.BuildProjectCommand(setting.ProjectFolderArg, projectPath, setting.SupportsWorkFolder);
-        var promptArgs = AgentCommandBuilder.BuildArgs(setting.PromptArg, skill: null, prompt: message, sessionid: null);
+        var promptArgs = AgentCommandBuilder.BuildArgs(setting.PromptArg, null, message, null);
         LaunchOpenCode(ApplyOptions(pcmd.Args, promptArgs), "OpenSkill", pcmd.WorkingDirectory);
         return Task.CompletedTask;
     }
@@ -92,7 +92,7 @@ public class OpenCodeService : IAgentLauncher
             return Task.CompletedTask;
         }
         var pcmd = AgentCommandBuilder.BuildProjectCommand(setting.ProjectFolderArg, path, setting.SupportsWorkFolder);
-        var promptArgs = AgentCommandBuilder.BuildArgs(setting.PromptArg, skill: null, prompt: prompt, sessionid: null);
+        var promptArgs = AgentCommandBuilder.BuildArgs(setting.PromptArg, null, prompt, null);
         LaunchOpenCode(ApplyOptions(pcmd.Args, promptArgs), "OpenProjectWithPrompt", pcmd.WorkingDirectory);
         return Task.CompletedTask;
     }
@@ -107,7 +107,7 @@ public class OpenCodeService : IAgentLauncher
             return Task.CompletedTask;
         }
         var pcmd = AgentCommandBuilder.BuildProjectCommand(setting.ProjectFolderArg, path, setting.SupportsWorkFolder);
-        var restoreArgs = AgentCommandBuilder.BuildArgs(setting.SessionRestoreArg, skill: null, prompt: null, sessionid: sessionId);
+        var restoreArgs = AgentCommandBuilder.BuildArgs(setting.SessionRestoreArg, null, null, sessionId);
         LaunchOpenCode(ApplyOptions(pcmd.Args, restoreArgs), "OpenProjectWithSessionId", pcmd.WorkingDirectory);
         return Task.CompletedTask;
     }
@@ -146,7 +146,7 @@ public class OpenCodeService : IAgentLauncher
             else
             {
                 if (string.IsNullOrWhiteSpace(setting.SessionExportArg)) return false;
-                var exportArgs = AgentCommandBuilder.BuildArgs(setting.SessionExportArg, skill: null, prompt: null, sessionid: sessionId);
+                var exportArgs = AgentCommandBuilder.BuildArgs(setting.SessionExportArg, null, null, sessionId);
                 innerCli = AgentCommandBuilder.CombineWithOptions(setting.CommandOptions, exportArgs);
                 if (string.IsNullOrWhiteSpace(innerCli)) return false;
             }
@@ -213,7 +213,7 @@ public class OpenCodeService : IAgentLauncher
                 return false;
             }
             if (string.IsNullOrWhiteSpace(setting.SessionDeleteArg)) return false;
-            var deleteArgs = AgentCommandBuilder.BuildArgs(setting.SessionDeleteArg, skill: null, prompt: null, sessionid: sessionId);
+            var deleteArgs = AgentCommandBuilder.BuildArgs(setting.SessionDeleteArg, null, null, sessionId);
             innerCli = AgentCommandBuilder.CombineWithOptions(setting.CommandOptions, deleteArgs);
             if (string.IsNullOrWhiteSpace(innerCli)) return false;
         }
