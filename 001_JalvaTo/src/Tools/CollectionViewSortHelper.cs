@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Windows.Data;
 
@@ -51,5 +52,38 @@ public static class CollectionViewSortHelper
                 view.SortDescriptions.Clear();
             }
         }
+    }
+
+    /// <summary>
+    /// Clears the collection. A pending add or edit on its default view is committed first, or
+    /// cancelled when the commit fails, because clearing during one throws.
+    /// </summary>
+    public static void SafeClear<T>(this ObservableCollection<T> collection)
+    {
+        if (CollectionViewSource.GetDefaultView(collection) is IEditableCollectionView editableView)
+        {
+            try
+            {
+                if (editableView.IsAddingNew)
+                    editableView.CommitNew();
+                if (editableView.IsEditingItem)
+                    editableView.CommitEdit();
+            }
+            catch
+            {
+                try
+                {
+                    if (editableView.IsAddingNew)
+                        editableView.CancelNew();
+                    if (editableView.IsEditingItem)
+                        editableView.CancelEdit();
+                }
+                catch
+                {
+                }
+            }
+        }
+
+        collection.Clear();
     }
 }

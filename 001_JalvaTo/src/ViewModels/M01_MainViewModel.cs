@@ -14,7 +14,6 @@ using JalvaTo.Services;
 using JalvaTo.Services.Common;
 using JalvaTo.Tools;
 using JalvaTo.Views;
-using JalvaTo.Views.Common;
 using SIP.License;
 
 namespace JalvaTo.ViewModels;

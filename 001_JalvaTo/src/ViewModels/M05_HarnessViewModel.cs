@@ -995,7 +995,7 @@ public class M05_HarnessViewModel : NotifyPropertyChangedBase
             var mdFile = Path.Combine(tempDir, guid + ".md");
             File.WriteAllText(mdFile, mergedMarkdown, Encoding.UTF8);
 
-            var html = converter.Convert(mergedMarkdown, maxContentHeight: 1200);
+            var html = converter.Convert(mergedMarkdown, bodyMaxWidthPx: 1200);
             var htmlFile = Path.Combine(tempDir, guid + ".html");
             File.WriteAllText(htmlFile, html, Encoding.UTF8);
 

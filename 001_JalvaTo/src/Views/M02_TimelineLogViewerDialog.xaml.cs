@@ -291,7 +291,7 @@ namespace JalvaTo.Views
             // ボタン・添付ボタン列・コンボボックス列上のダブルクリックはハンドラーで処理しない
             if (source.FindVisualParent<Button>() is not null
                 || dataGrid.CurrentColumn is AttachmentButtonColumn
-                || dataGrid.IsComboBoxColumn(dataGrid.CurrentColumn))
+                || dataGrid.CurrentColumn.IsComboBoxColumn())
             {
                 return;
             }

@@ -31,7 +31,7 @@ namespace JalvaTo.Views
             // 編集状態の変更を追跡（確定時に即反映、行／セルボタン列はキー押下で判定）
             TemplateDataGrid.EnableEditTracking(
                 () => _viewModel.SetDirty(),
-                onCellEditEnding: e =>
+                onCommitting: e =>
                 {
                     // Kbn DataGridComboBox列の変更を即座にViewModelに反映
                     if (e.Column.SortMemberPath == "Kbn" && e.Row.Item is TimelineTemplateFileEntity templateEntity)

@@ -37,8 +37,8 @@ public partial class M08_HarnessWBSListWindow : Window
                         e.Cancel = true;
                     }
                 }
-            }, keepCheckBoxEditing: true);
-        Tools.DataGridExtensions.EnableEditTracking(TrackingDataGrid, () => _viewModel.SetDirty(), null, keepCheckBoxEditing: true);
+            });
+        Tools.DataGridExtensions.EnableEditTracking(TrackingDataGrid, () => _viewModel.SetDirty(), null);
         _viewModel.ClearSortDirections = () =>
         {
             Tools.DataGridExtensions.ClearSortDirections(WbsDataGrid);

@@ -18,7 +18,7 @@ public partial class M09_FrequentPromptListWindow : Window
         DataContext = _viewModel;
         // No dirty callback is passed because this dialog does not track unsaved edits or ask
         // before closing.
-        Tools.DataGridExtensions.EnableEditTracking(FrequentPromptDataGrid, null, null, keepCheckBoxEditing: true);
+        Tools.DataGridExtensions.EnableEditTracking(FrequentPromptDataGrid, null, null);
         // The header menu for showing or hiding columns is attached once here, since this window
         // has no ContextMenuOpening handler.
         Tools.DataGridExtensions.EnableColumnHeaderContextMenu(FrequentPromptDataGrid, this);

@@ -19,7 +19,7 @@ public partial class M10_AiAgentSettingWindow : Window
         // Commits the edit still open in the current row, so close and save see the value being
         // typed.
         _viewModel.CommitPendingEdits = () => AiAgentsDataGrid.CommitEdit(DataGridEditingUnit.Row, true);
-        Tools.DataGridExtensions.EnableEditTracking(AiAgentsDataGrid, () => _viewModel.SetDirty(), null, keepCheckBoxEditing: true);
+        Tools.DataGridExtensions.EnableEditTracking(AiAgentsDataGrid, () => _viewModel.SetDirty(), null);
         // This handler is attached in code rather than in XAML. It blocks edits to the argument
         // columns that do not apply to the row.
         AiAgentsDataGrid.BeginningEdit += AiAgentsDataGrid_BeginningEdit;

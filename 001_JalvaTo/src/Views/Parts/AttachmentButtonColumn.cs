@@ -1,3 +1,4 @@
+using JalvaTo.Converters;
 using JalvaTo.Models;
 using JalvaTo.Tools;
 using System.Windows;

@@ -21,7 +21,7 @@ public class ReportFileInputColumn : DataGridColumn
     public ReportFileInputColumn()
     {
         // Copying a cell yields the ReportFile value.
-        ClipboardContentBinding = new Binding(nameof(TimelineLogEntry.ReportFile));
+        ClipboardContentBinding = new Binding(nameof(IReportFileEntity.ReportFile));
     }
 
     protected override FrameworkElement GenerateElement(
@@ -31,14 +31,14 @@ public class ReportFileInputColumn : DataGridColumn
         {
             VerticalAlignment = VerticalAlignment.Center,
         };
-        textBlock.SetBinding(TextBlock.TextProperty, new Binding(nameof(TimelineLogEntry.ReportFile))
+        textBlock.SetBinding(TextBlock.TextProperty, new Binding(nameof(IReportFileEntity.ReportFile))
         {
             Mode = BindingMode.OneWay
         });
         // Text turns red only when ReportFileExists is exactly false.
         var tigger = new DataTrigger
         {
-            Binding = new Binding(nameof(TimelineLogEntry.ReportFileExists)),
+            Binding = new Binding(nameof(RevisionDetailEntity.ReportFileExists)),
             Value = false,
         };
         tigger.Setters.Add(new Setter(TextBlock.ForegroundProperty, Brushes.Red));
@@ -58,7 +58,7 @@ public class ReportFileInputColumn : DataGridColumn
             VerticalAlignment = VerticalAlignment.Center,
         };
         // Each keystroke is written to the entity.
-        textBox.SetBinding(TextBox.TextProperty, new Binding(nameof(TimelineLogEntry.ReportFile))
+        textBox.SetBinding(TextBox.TextProperty, new Binding(nameof(IReportFileEntity.ReportFile))
         {
             Mode = BindingMode.TwoWay,
             UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged
