@@ -78,15 +78,16 @@ public class JsonTimelineTemplateTests : IDisposable
     public void Dispose() => Directory.Delete(_project, true);
 
     [Fact]
-    public void Load_ReadsThePromptFlag_AndSaveKeepsIt()
+    public void LoadMerged_ReadsThePromptFlag_AndSaveKeepsIt()
     {
         var file = Path.Combine("timeline", "Template", "Template_Prompts.jsonc");
         TestEnv.WriteFile(Path.Combine(_project, file),
             "// templates\n{ \"a.md\": { \"Prompt\": true, }, \"b.md\": { \"Prompt\": false }, \"c.md\": { \"Kbn\": \"X\" }, \"d.md\": { \"prompt\": true }, }");
 
-        var loaded = Json_TimelineTemplate.Load(_project, file);
+        // M09 lists the Prompt-flagged entries of the merged Template*.jsonc files.
+        var loaded = Json_TimelineTemplate.LoadMerged(_project);
         Json_TimelineTemplate.Save(_project, loaded, file);
-        var reloaded = Json_TimelineTemplate.Load(_project, file);
+        var reloaded = Json_TimelineTemplate.LoadMerged(_project);
 
         foreach (var data in new[] { loaded, reloaded })
         {
