@@ -179,11 +179,11 @@ namespace JalvaTo.ViewModels
         {
             if (!string.IsNullOrEmpty(_selectedTemplateFileName))
             {
-                return @"timeline\Template\" + _selectedTemplateFileName;
+                return @"timeline/Template/" + _selectedTemplateFileName;
             }
             // Fallback when nothing is selected, e.g. when the folder holds no Template*.jsonc
             // file. Paths here are relative to the project folder.
-            return @"timeline\Template\Template.jsonc";
+            return @"timeline/Template/Template.jsonc";
         }
         private void LoadTemplateFileList()
         {
@@ -281,7 +281,7 @@ namespace JalvaTo.ViewModels
             var emptyTemplates = new Dictionary<string, TimelineTemplate>();
             // The file is written with an empty dictionary before the list is reloaded, so the new
             // name is already in TemplateFileList when it is selected.
-            Json_TimelineTemplate.Save(_projectPath, emptyTemplates, @"timeline\Template\" + fileName);
+            Json_TimelineTemplate.Save(_projectPath, emptyTemplates, @"timeline/Template/" + fileName);
 
             LoadTemplateFileList();
             // Goes through the setter, not the field, so unsaved edits of the old file get the

@@ -237,11 +237,11 @@ namespace JalvaTo.ViewModels
         {
             if (!string.IsNullOrEmpty(_selectedHarnessWBSFileName))
             {
-                return @"harness\" + _selectedHarnessWBSFileName;
+                return @"harness/" + _selectedHarnessWBSFileName;
             }
             // Used only when no file is selected, for example when the harness folder holds no ADR
             // files yet. The path is relative to the project folder.
-            return @"harness\ADR.jsonc";
+            return @"harness/ADR.jsonc";
         }
 
         private void LoadHarnessWBSFileList()
@@ -315,7 +315,7 @@ namespace JalvaTo.ViewModels
                 }
             }
 
-            Json_HarnessWBS.Save(_projectPath, new List<HarnessWbsEntity>(), @"harness\" + newFileName);
+            Json_HarnessWBS.Save(_projectPath, new List<HarnessWbsEntity>(), @"harness/" + newFileName);
 
             LoadHarnessWBSFileList();
 
