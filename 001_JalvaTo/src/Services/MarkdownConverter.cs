@@ -90,7 +90,7 @@ public class MarkdownConverter
             {
                 continue;
             }
-            var indent = rawLine.Length - line.Length;
+            var indent = line.Length - line.TrimStart().Length;
 
             // Pop nested levels deeper than current indent
             while (indent <= (stack.Count - 1) * 2 && stack.Count > 0)
