@@ -130,5 +130,6 @@ public class CliTests : IDisposable
         Run("--help");
         Assert.Equal(code, Json_ProjectFolder.LoadForProject(baseDir).ProjectCode);
         Assert.Equal("[]", File.ReadAllText(ocl));
+        File.Delete(ocl);
     }
 }
