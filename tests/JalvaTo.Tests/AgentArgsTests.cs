@@ -12,8 +12,7 @@ public class AgentArgsTests : IDisposable
 {
     private const string Prompt = "say \"hi\"\nnow";
     private static readonly string[] Kept = ["AiAgents.jsonc", "AiAgents.json", Path.Combine("log", $"{DateTime.Now:yyyyMMdd}.log")];
-    private readonly Dictionary<string, byte[]?> _saved = Kept.Select(n => Path.Combine(AppContext.BaseDirectory, n))
-        .ToDictionary(p => p, p => File.Exists(p) ? File.ReadAllBytes(p) : null);
+    private readonly BesideExe _keep = new(Kept);
     private readonly string _root = TestEnv.NewTempDir();
     private readonly string _project;
     private readonly string _record;
@@ -37,8 +36,7 @@ public class AgentArgsTests : IDisposable
     public void Dispose()
     {
         Environment.SetEnvironmentVariable("PATH", _oldPath);
-        foreach (var (path, bytes) in _saved)
-            if (bytes == null) File.Delete(path); else File.WriteAllBytes(path, bytes);
+        _keep.Dispose();
         Directory.Delete(_root, true);
     }
 

@@ -10,28 +10,19 @@ namespace JalvaTo.Tests;
 public class JsonAiAgentsTests : IDisposable
 {
     private static readonly string[] Files = ["AiAgents.jsonc", "AiAgents.json", "AiAgents.default.jsonc", "setting.jsonc", "setting.json"];
-    private readonly Dictionary<string, byte[]?> _saved = new();
+    private readonly BesideExe _keep = new(Files);
 
     public JsonAiAgentsTests()
     {
         foreach (var name in Files)
         {
-            var path = PathOf(name);
-            _saved[name] = File.Exists(path) ? File.ReadAllBytes(path) : null;
-            File.Delete(path);
+            File.Delete(PathOf(name));
         }
         TestEnv.WriteFile(PathOf("AiAgents.default.jsonc"),
             "// defaults\n[" + Agent("opencode", "OpenCode") + "," + Agent("codex", "CodeX") + ",]");
     }
 
-    public void Dispose()
-    {
-        foreach (var (name, bytes) in _saved)
-        {
-            File.Delete(PathOf(name));
-            if (bytes != null) File.WriteAllBytes(PathOf(name), bytes);
-        }
-    }
+    public void Dispose() => _keep.Dispose();
 
     private static string PathOf(string name) => Path.Combine(AppContext.BaseDirectory, name);
 

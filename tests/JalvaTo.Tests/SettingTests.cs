@@ -11,21 +11,19 @@ namespace JalvaTo.Tests;
 public class SettingTests : IDisposable
 {
     private static readonly string[] Kept = ["setting.jsonc", "setting.json"];
-    private readonly Dictionary<string, byte[]?> _saved = Kept.Select(n => Path.Combine(AppContext.BaseDirectory, n))
-        .ToDictionary(p => p, p => File.Exists(p) ? File.ReadAllBytes(p) : null);
+    private readonly BesideExe _keep = new(Kept);
     private readonly string? _oldPath = Environment.GetEnvironmentVariable("PATH");
     private readonly string _root = TestEnv.NewTempDir();
 
     public SettingTests()
     {
-        foreach (var path in _saved.Keys) File.Delete(path);
+        foreach (var name in Kept) File.Delete(Path.Combine(AppContext.BaseDirectory, name));
     }
 
     public void Dispose()
     {
         Environment.SetEnvironmentVariable("PATH", _oldPath);
-        foreach (var (path, bytes) in _saved)
-            if (bytes == null) File.Delete(path); else File.WriteAllBytes(path, bytes);
+        _keep.Dispose();
         Directory.Delete(_root, true);
     }
 

@@ -6,20 +6,6 @@ using JalvaTo.Tools;
 
 namespace JalvaTo.Tests;
 
-/// <summary>Keeps the named files beside the executable as they were: restored, or deleted if absent.</summary>
-internal sealed class BesideExe(params string[] names) : IDisposable
-{
-    private readonly Dictionary<string, byte[]?> _saved = names
-        .Select(n => Path.Combine(AppContext.BaseDirectory, n))
-        .ToDictionary(p => p, p => File.Exists(p) ? File.ReadAllBytes(p) : null);
-
-    public void Dispose()
-    {
-        foreach (var (path, bytes) in _saved)
-            if (bytes == null) File.Delete(path); else File.WriteAllBytes(path, bytes);
-    }
-}
-
 /// <summary>The rules the program's jobs rest on: file names, agent arguments, JSONC, versions, texts, default agent.</summary>
 public class SharedRulesTests : IDisposable
 {

@@ -57,3 +57,17 @@ internal static class TestEnv
         File.WriteAllText(path, text, new UTF8Encoding(false));
     }
 }
+
+/// <summary>Keeps the named files beside the executable as they were: restored, or deleted if absent.</summary>
+internal sealed class BesideExe(params string[] names) : IDisposable
+{
+    private readonly Dictionary<string, byte[]?> _saved = names
+        .Select(n => Path.Combine(AppContext.BaseDirectory, n))
+        .ToDictionary(p => p, p => File.Exists(p) ? File.ReadAllBytes(p) : null);
+
+    public void Dispose()
+    {
+        foreach (var (path, bytes) in _saved)
+            if (bytes == null) File.Delete(path); else File.WriteAllBytes(path, bytes);
+    }
+}

@@ -10,19 +10,17 @@ namespace JalvaTo.Tests;
 /// </summary>
 public class VersionDetailTests : IDisposable
 {
-    private readonly string _ocl = Path.Combine(AppContext.BaseDirectory, "ocl.jsonc");
-    private readonly byte[]? _oclBefore;
+    private readonly BesideExe _keep = new("ocl.jsonc");
     private readonly string _p = TestEnv.NewTempDir();
 
     public VersionDetailTests()
     {
-        _oclBefore = File.Exists(_ocl) ? File.ReadAllBytes(_ocl) : null;
         Json_OclConfig.Save([new OclConfigEntity { ProjectCode = "P1", Path = _p }]);
     }
 
     public void Dispose()
     {
-        if (_oclBefore == null) File.Delete(_ocl); else File.WriteAllBytes(_ocl, _oclBefore);
+        _keep.Dispose();
         Directory.Delete(_p, true);
     }
 
