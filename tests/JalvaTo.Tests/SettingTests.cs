@@ -46,7 +46,7 @@ public class SettingTests : IDisposable
     [InlineData("Copilot", typeof(CopilotLauncher))]
     [InlineData("agy", typeof(GenericAgentLauncher))]
     [InlineData("", typeof(CodeXLauncher))]
-    public void DefaultAgent_NamesTheLauncher_ElseTheFirstInstalledAgentIsUsed(string agent, Type launcher)
+    public void DefaultAgent_NamesTheLauncher_ElseTheFirstInstalledAgentIsUsed_AlsoForAFolderWithNoAgent(string agent, Type launcher)
     {
         Json_Setting.Save(new SettingConfigEntity { DefaultAgent = agent });
         // Only codex is installed: PATH holds only a where.exe stand-in and a codex stand-in.
@@ -60,6 +60,8 @@ public class SettingTests : IDisposable
         Environment.SetEnvironmentVariable("PATH", bin);
 
         Assert.IsType(launcher, AgentLauncherFactory.CreateDefault());
+        // M01 starts a project folder with no agent set through Create(folder.Agent).
+        Assert.IsType(launcher, AgentLauncherFactory.Create(""));
     }
 
     [Fact]

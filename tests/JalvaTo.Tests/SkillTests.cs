@@ -72,6 +72,18 @@ public class SkillTests : IDisposable
     }
 
     [Fact]
+    public void SavingOneViewsMetadata_KeepsTheOtherViewsRecords_SoTheSkillStaysShared()
+    {
+        // M01 saves the rows of the view shown: first the skills, then the commands.
+        var files = new CommandFileService();
+        files.SaveMeta(_shared, "S", [new SkillExtInfoEntity { ProjectCode = "S", SkillName = "deploy", IsCommon = true, Remarks = "r" }]);
+        files.SaveMeta(_shared, "S", [new SkillExtInfoEntity { ProjectCode = "S", SkillName = "ship", IsCommand = true }]);
+
+        Assert.Equal(["deploy", "ship"], files.LoadMeta(_shared, "S").Select(m => m.SkillName).Order());
+        Assert.Equal("r", SharedDeploy().Remarks);
+    }
+
+    [Fact]
     public void SharedSkills_ListOnlySharedProjects_WithTheLatestVersionAndTheMetadataText()
     {
         var deploy = SharedDeploy();

@@ -190,7 +190,8 @@ public class CommandFileService
 
     /// <summary>
     /// スキル拡張情報を保存する。
-    /// 同プロジェクトの既存レコードを除去してから新しいリストを保存する。
+    /// 同プロジェクトで保存するスキル名と同じ既存レコードを除去してから新しいリストを保存する。
+    /// 保存しないスキル名のレコード（もう一方の表示のもの）は残る。
     /// </summary>
     /// <param name="projectPath">プロジェクトフォルダのパス</param>
     /// <param name="projectCode">プロジェクトコード</param>
@@ -199,8 +200,10 @@ public class CommandFileService
     {
         var all = Json_SkillExtInfo.Load(projectPath);
         // Records of the same project code are replaced even when the case differs ("ABC" replaces
-        // "abc"). Other projects' records in the file are kept.
-        all.RemoveAll(i => string.Equals(i.ProjectCode, projectCode, StringComparison.OrdinalIgnoreCase));
+        // "abc"), but only for the skill names being saved. Other records in the file are kept.
+        var names = metaList.Select(m => m.SkillName).ToHashSet();
+        all.RemoveAll(i => string.Equals(i.ProjectCode, projectCode, StringComparison.OrdinalIgnoreCase)
+            && names.Contains(i.SkillName));
         all.AddRange(metaList);
 
         Json_SkillExtInfo.Save(projectPath, all);

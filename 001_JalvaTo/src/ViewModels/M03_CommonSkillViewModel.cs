@@ -366,8 +366,13 @@ namespace JalvaTo.ViewModels
                     );
                 }
                 _versionDetailWindow = new M06_VersionDetailWindow(_versionDetailVm);
-                // Clearing the field on close lets the next call open a fresh window.
-                _versionDetailWindow.Closed += (_, _) => _versionDetailWindow = null;
+                // Clearing both fields on close lets the next call open a fresh window for the
+                // skill selected then.
+                _versionDetailWindow.Closed += (_, _) =>
+                {
+                    _versionDetailVm = null;
+                    _versionDetailWindow = null;
+                };
                 _versionDetailWindow.Show();
             }
             else

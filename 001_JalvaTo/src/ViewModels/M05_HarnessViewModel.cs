@@ -1049,6 +1049,7 @@ public class M05_HarnessViewModel : NotifyPropertyChangedBase
         RenameFile(Path.Combine(dir, oldId + ".rmk"), Path.Combine(dir, newId + ".rmk"));
 
         item.Id = newId;
+        SetDirty();
 
         // Raises the key's counter when the new number is higher, so later added rules do not
         // reuse it.

@@ -789,7 +789,8 @@ namespace JalvaTo.ViewModels
                 string cliExePath = Path.Combine(AppContext.BaseDirectory, "JalvaTo_CLI.exe");
                 string projectFolderName = _projectFolderName;
                 string taskName = $"{projectFolderName}-{Path.GetFileNameWithoutExtension(SelectedItem.FileName)}";
-                string taskRunCommand = $"\"{cliExePath}\" \"{_projectPath}\" --timeline_template \"{SelectedItem.FileName}\"";
+                // Inner quotes escaped as \" for schtasks, as in CopySchtasks (paths may hold spaces).
+                string taskRunCommand = $"\\\"{cliExePath}\\\" \\\"{_projectPath}\\\" --timeline_template \\\"{SelectedItem.FileName}\\\"";
                 
                 var psi = new ProcessStartInfo("schtasks")
                 {

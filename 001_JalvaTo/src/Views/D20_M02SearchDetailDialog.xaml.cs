@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using JalvaTo.Tools;
 using JalvaTo.ViewModels;
 
@@ -85,6 +86,9 @@ namespace JalvaTo.Views
 
         private void SearchButton_Click(object sender, RoutedEventArgs e)
         {
+            // The text boxes write on lost focus, as in M02. Enter presses Search without moving
+            // focus, so the box still being typed in is written first.
+            (Keyboard.FocusedElement as TextBox)?.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
             _viewModel.ExecuteDetailSearch();
         }
 

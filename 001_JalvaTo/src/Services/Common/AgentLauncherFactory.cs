@@ -43,14 +43,10 @@ namespace JalvaTo.Services.Common
 
         public static IAgentLauncher Create(string agentId)
         {
-            // An empty id is resolved the same way as in CreateDefault. A blank but non-empty id
-            // such as " " is not caught here and goes on to GenericAgentLauncher.
+            // An empty id is resolved through CreateDefault. A blank but non-empty id such as " "
+            // is not caught here and goes on to GenericAgentLauncher.
             if (string.IsNullOrEmpty(agentId))
-            {
-                var resolved = AiAgentInfoService.ResolveFirstInstalled();
-                if (!string.IsNullOrEmpty(resolved)) agentId = resolved;
-                else return new OpenCodeService("opencode");
-            }
+                return CreateDefault();
 
             if (Factories.TryGetValue(agentId, out var create))
                 return create(agentId);
