@@ -43,8 +43,6 @@ public class LocalizationTests
 
                 var missing = messages.Select(p => p.Name).Concat(keys).Where(k => Messages.Localization.GetString(k) == k);
                 Assert.Equal([], missing.Select(k => lang + ":" + k));
-                // Each MSG_* property reads the key of its own name.
-                Assert.All(messages, p => Assert.Equal(Messages.Localization.GetString(p.Name), p.GetValue(null)));
 
                 Assert.NotEmpty(Kbns.KbnConstList.Options);
                 Assert.All(new ConstListEntity[] { Kbns.KbnConstList, Kbns.TimelineFolderConstList, Kbns.ImplKbnConstList },

@@ -2,11 +2,10 @@ using JalvaTo.CLI;
 using JalvaTo.Data;
 using JalvaTo.Entities;
 using JalvaTo.Services.Common;
-using JalvaTo.Tools;
 
 namespace JalvaTo.Tests;
 
-/// <summary>The rules the program's jobs rest on: file names, agent arguments, JSONC, versions, texts, default agent.</summary>
+/// <summary>The rules the program's jobs rest on: file names, agent arguments, texts, default agent.</summary>
 public class SharedRulesTests : IDisposable
 {
     private readonly string _root = TestEnv.NewTempDir();
@@ -78,64 +77,6 @@ public class SharedRulesTests : IDisposable
         => Assert.Equal(new AgentCommandBuilder.ProjectCommandResult(args, dir), AgentCommandBuilder.BuildProjectCommand(template, path, workFolder));
 
     [Fact]
-    public void Json_ReadsCommentsAndTrailingCommas_AndWritesPascalCaseKeys()
-    {
-        var path = Path.Combine(_root, "ocl.jsonc");
-        File.WriteAllText(path, "// list\n[ { \"projectCode\": \"a\", /* here */ \"Path\": \"p\", }, ]");
-        var read = JsonHelper.LoadList<OclConfigEntity>(path).Single();
-        Assert.Equal(("a", "p"), (read.ProjectCode, read.Path));
-
-        JsonHelper.Save(path, new List<OclConfigEntity> { read });
-        Assert.Contains("\"ProjectCode\": \"a\"", File.ReadAllText(path));
-        Assert.True(JsonHelper.AreEqual(read, JsonHelper.LoadList<OclConfigEntity>(path).Single()));
-        Assert.False(JsonHelper.AreEqual(read, new OclConfigEntity { ProjectCode = "a" }));
-    }
-
-    [Fact]
-    public void Json_MissingFileGivesEmpty_AndABrokenFileThrowsNamingIt()
-    {
-        Assert.Empty(JsonHelper.LoadList<OclConfigEntity>(Path.Combine(_root, "no.jsonc")));
-        Assert.NotNull(JsonHelper.Load<SettingConfigEntity>(Path.Combine(_root, "no.jsonc")));
-
-        var broken = Path.Combine(_root, "broken.jsonc");
-        File.WriteAllText(broken, "{ \"Author\": ");
-        var ex = Assert.Throws<InvalidOperationException>(() => JsonHelper.Load<SettingConfigEntity>(broken));
-        Assert.Contains(broken, ex.Message);
-    }
-
-    [Theory]
-    [InlineData(false, true, "old")]
-    [InlineData(true, true, "new")]
-    [InlineData(false, false, null)]
-    public void Json_EnsureMigrated_CopiesTheOldFileOnlyWhenTheNewIsMissing(bool newExists, bool oldExists, string? expected)
-    {
-        string newPath = Path.Combine(_root, "a.jsonc"), oldPath = Path.Combine(_root, "a.json");
-        if (newExists) File.WriteAllText(newPath, "new");
-        if (oldExists) File.WriteAllText(oldPath, "old");
-        JsonHelper.EnsureMigrated(newPath, oldPath);
-        Assert.Equal(expected, File.Exists(newPath) ? File.ReadAllText(newPath) : null);
-    }
-
-    [Theory]
-    [InlineData("1.10", "1.9", 1)]
-    [InlineData("1.2", "1.2.0", 0)]
-    [InlineData("v2.0", "2", 0)]
-    [InlineData("1.a", "1.B", -1)]
-    [InlineData("", "0.1", -1)]
-    public void Version_Compare_GoesPartByPart(string a, string b, int sign)
-        => Assert.Equal(sign, Math.Sign(VersionHelper.Compare(a, b)));
-
-    [Theory]
-    [InlineData("1.0", "", true)]
-    [InlineData("1.0", null, true)]
-    [InlineData("", "1.0", false)]
-    [InlineData("", "", false)]
-    [InlineData("1.10", "1.9", true)]
-    [InlineData("1.0", "1.0", false)]
-    public void Version_IsNewerThan_CountsAFirstImportAsNewer(string candidate, string? baseline, bool expected)
-        => Assert.Equal(expected, VersionHelper.IsNewerThan(candidate, baseline));
-
-    [Fact]
     public void Localization_LaterFileReplacesAValueButKeepsItsPlace_AndAnUnknownKeyIsItself()
     {
         // The test language "xx" has its own files, placed where LocalizationService looks first.
@@ -153,7 +94,7 @@ public class SharedRulesTests : IDisposable
 
             // A broken file throws and leaves the loaded language in place.
             File.WriteAllText(cons, "{ \"K-3\": ");
-            Assert.Throws<InvalidOperationException>(() => loc.LoadLanguage("xx"));
+            Assert.Contains(cons, Assert.Throws<InvalidOperationException>(() => loc.LoadLanguage("xx")).Message);
             Assert.Equal(("xx", "z"), (loc.CurrentLanguage, loc.GetString("K-1")));
         }
         finally

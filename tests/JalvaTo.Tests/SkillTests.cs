@@ -140,7 +140,17 @@ public class SkillTests : IDisposable
         }
 
         Assert.False(Row().HasUpdate);
+        // Equal to 1.10: a missing part counts as 0 and a leading "v" is ignored. An empty version is never the latest.
+        Json_VersionDetail.Save(_shared, [.. Json_VersionDetail.LoadForUpdate(_shared), Version("1.10.0", "GA", ""), Version("v1.10", "GA", ""), Version("", "GA", "")]);
+        Assert.False(Row().HasUpdate);
         Json_VersionDetail.Save(_shared, [.. Json_VersionDetail.LoadForUpdate(_shared), Version("1.11", "GA", "newer")]);
+        Assert.True(Row().HasUpdate);
+        // Letters compare ignoring case: the shared 1.11.B is newer than the copy's 1.11.a.
+        Json_VersionDetail.Save(_shared, [.. Json_VersionDetail.LoadForUpdate(_shared), Version("1.11.B", "GA", "")]);
+        Json_VersionDetail.Save(_work, [Version("1.11.a", "GA", "")]);
+        Assert.True(Row().HasUpdate);
+        // A copy with no recorded version counts as outdated, like a first import.
+        Json_VersionDetail.Save(_work, []);
         Assert.True(Row().HasUpdate);
     }
 }

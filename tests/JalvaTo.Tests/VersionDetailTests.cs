@@ -1,6 +1,5 @@
 using JalvaTo.Data;
 using JalvaTo.Entities;
-using JalvaTo.Tools;
 
 namespace JalvaTo.Tests;
 
@@ -27,7 +26,7 @@ public class VersionDetailTests : IDisposable
     private static VersionDetailEntity Entry(string skill, string version) => new() { SkillName = skill, Version = version };
 
     [Fact]
-    public void SavingASkillsRows_ReplacesOnlyThatSkill_AndReloadsThemNewestFirstForTheProject()
+    public void SavingASkillsRows_ReplacesOnlyThatSkill_AndReloadsThemInTheSavedOrderForTheProject()
     {
         Json_VersionDetail.Save(_p, [Entry("lint", "2.0"), Entry("review", "0.1")]);
 
@@ -41,12 +40,13 @@ public class VersionDetailTests : IDisposable
 
         var loaded = Json_VersionDetail.Load(_p);
         var review = loaded.Where(e => e.ProjectCode == "P1" && e.SkillName == "review").ToList();
-        review.Sort((a, b) => VersionHelper.Compare(b.Version, a.Version));
-        Assert.Equal(new[] { "1.10", "1.9" }, review.Select(e => e.Version));
-        Assert.Equal("260310_Taro_001_BUG.md", Assert.Single(review[1].RevisionDetails).ReportFile);
+        Assert.Equal(new[] { "1.9", "1.10" }, review.Select(e => e.Version));
+        Assert.Equal("260310_Taro_001_BUG.md", Assert.Single(review[0].RevisionDetails).ReportFile);
         Assert.Equal("2.0", Assert.Single(loaded, e => e.SkillName == "lint").Version);
         Assert.Equal(Path.Combine(_p, "timeline", "SkillVersionDetail.jsonc"), Json_VersionDetail.GetFilePath(_p));
-        Assert.DoesNotContain("ProjectCode", File.ReadAllText(Json_VersionDetail.GetFilePath(_p)));
+        var text = File.ReadAllText(Json_VersionDetail.GetFilePath(_p));
+        Assert.DoesNotContain("ProjectCode", text);
+        Assert.Contains("\"SkillName\": \"lint\"", text);
     }
 
     [Fact]
