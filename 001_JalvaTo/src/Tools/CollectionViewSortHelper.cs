@@ -13,21 +13,10 @@ public static class CollectionViewSortHelper
     public static void ResetViewSort(IEnumerable source)
     {
         var view = CollectionViewSource.GetDefaultView(source);
+        // Clearing sort descriptions during a pending add or edit throws
+        // InvalidOperationException, so any pending transaction is cancelled first.
         if (view is IEditableCollectionView editableView)
-        {
-            try
-            {
-                // Clearing sort descriptions during a pending add or edit throws
-                // InvalidOperationException, so any pending transaction is cancelled first.
-                if (editableView.IsAddingNew)
-                    editableView.CancelNew();
-                if (editableView.IsEditingItem)
-                    editableView.CancelEdit();
-            }
-            catch
-            {
-            }
-        }
+            CancelPending(editableView);
 
         try
         {
@@ -39,16 +28,7 @@ public static class CollectionViewSortHelper
             // failure reaches the caller.
             if (view is IEditableCollectionView editableView2)
             {
-                try
-                {
-                    if (editableView2.IsAddingNew)
-                        editableView2.CancelNew();
-                    if (editableView2.IsEditingItem)
-                        editableView2.CancelEdit();
-                }
-                catch
-                {
-                }
+                CancelPending(editableView2);
                 view.SortDescriptions.Clear();
             }
         }
@@ -71,19 +51,27 @@ public static class CollectionViewSortHelper
             }
             catch
             {
-                try
-                {
-                    if (editableView.IsAddingNew)
-                        editableView.CancelNew();
-                    if (editableView.IsEditingItem)
-                        editableView.CancelEdit();
-                }
-                catch
-                {
-                }
+                CancelPending(editableView);
             }
         }
 
         collection.Clear();
+    }
+
+    /// <summary>
+    /// Cancels a pending add or edit on the view. A failure to cancel is ignored.
+    /// </summary>
+    private static void CancelPending(IEditableCollectionView editableView)
+    {
+        try
+        {
+            if (editableView.IsAddingNew)
+                editableView.CancelNew();
+            if (editableView.IsEditingItem)
+                editableView.CancelEdit();
+        }
+        catch
+        {
+        }
     }
 }
