@@ -148,20 +148,17 @@ namespace JalvaTo.ViewModels
 
         private void AddAgent()
         {
-            var newItem = new AgentSettingEntity();
-            SubscribeToAgentEntity(newItem);
+            AddRow(new AgentSettingEntity());
+        }
 
-            var selected = SelectedItem;
-            if (selected != null)
-            {
-                // The new row goes right after the selection, or at the end when nothing is
-                // selected.
-                AiAgents.Insert(AiAgents.IndexOf(selected) + 1, newItem);
-            }
-            else
-            {
-                AiAgents.Add(newItem);
-            }
+        /// <summary>
+        /// Puts the new row right after the selection, or at the end when nothing is selected, and
+        /// selects it.
+        /// </summary>
+        private void AddRow(AgentSettingEntity newItem)
+        {
+            SubscribeToAgentEntity(newItem);
+            AiAgents.Insert(SelectedItem == null ? AiAgents.Count : AiAgents.IndexOf(SelectedItem) + 1, newItem);
             SelectedItem = newItem;
             SetDirty();
         }
@@ -193,23 +190,15 @@ namespace JalvaTo.ViewModels
                 Remarks = item.Remarks,
             };
             // RowNo 0 marks a row that has not been saved yet. Numbers are reassigned on save.
-            AiAgents.Insert(AiAgents.IndexOf(item) + 1, newItem);
-            SubscribeToAgentEntity(newItem);
-            SelectedItem = newItem;
-            SetDirty();
+            AddRow(newItem);
         }
 
         private void InsertAgentRow()
         {
-            var item = SelectedItem;
-            if (item == null) { return; }
+            if (SelectedItem == null) { return; }
             CommitPendingEdits?.Invoke();
 
-            var newItem = new AgentSettingEntity();
-            AiAgents.Insert(AiAgents.IndexOf(item) + 1, newItem);
-            SubscribeToAgentEntity(newItem);
-            SelectedItem = newItem;
-            SetDirty();
+            AddRow(new AgentSettingEntity());
         }
 
         private void DeleteAgentRow()
