@@ -86,29 +86,13 @@ public static class CodexSessionConverter
             var text = ExtractText(payload?["content"], "input_text");
             if (string.IsNullOrWhiteSpace(text)) return null;
 
-            var message = new JsonObject
-            {
-                ["type"] = "user",
-                ["text"] = text,
-                ["files"] = new JsonArray(),
-                ["agents"] = new JsonArray()
-            };
-            if (created is { } userCreated)
-                message["time"] = new JsonObject { ["created"] = userCreated };
-            return message;
+            return SessionTranscript.UserMessage(text, created);
         }
 
         var content = BuildContent(payload?["content"]);
         if (content.Count == 0) return null;
 
-        var assistant = new JsonObject
-        {
-            ["type"] = "assistant",
-            ["content"] = content
-        };
-        if (created is { } assistantCreated)
-            assistant["time"] = new JsonObject { ["created"] = assistantCreated };
-        return assistant;
+        return SessionTranscript.AssistantMessage(content, created);
     }
 
     /// <summary>
@@ -144,15 +128,8 @@ public static class CodexSessionConverter
                 tool["state"] = new JsonObject { ["input"] = input };
         }
 
-        var message = new JsonObject
-        {
-            ["type"] = "assistant",
-            ["content"] = new JsonArray(tool)
-        };
         var created = SessionTranscript.ToUnixMillis(node?["timestamp"]?.GetValue<string?>());
-        if (created is { } c)
-            message["time"] = new JsonObject { ["created"] = c };
-        return message;
+        return SessionTranscript.AssistantMessage(new JsonArray(tool), created);
     }
 
     private static string ExtractText(JsonNode? content, string blockType)
