@@ -86,13 +86,29 @@ public static class CodexSessionConverter
             var text = ExtractText(payload?["content"], "input_text");
             if (string.IsNullOrWhiteSpace(text)) return null;
 
-            return SessionTranscript.UserMessage(text, created);
+            var message = new JsonObject
+            {
+                ["type"] = "user",
+                ["text"] = text,
+                ["files"] = new JsonArray(),
+                ["agents"] = new JsonArray()
+            };
+            if (created is { } userCreated)
+                message["time"] = new JsonObject { ["created"] = userCreated };
+            return message;
         }
 
         var content = BuildContent(payload?["content"]);
         if (content.Count == 0) return null;
 
-        return SessionTranscript.AssistantMessage(content, created);
+        var assistant = new JsonObject
+        {
+            ["type"] = "assistant",
+            ["content"] = content
+        };
+        if (created is { } assistantCreated)
+            assistant["time"] = new JsonObject { ["created"] = assistantCreated };
+        return assistant;
     }
 
     /// <summary>
@@ -128,8 +144,15 @@ public static class CodexSessionConverter
                 tool["state"] = new JsonObject { ["input"] = input };
         }
 
+        var message = new JsonObject
+        {
+            ["type"] = "assistant",
+            ["content"] = new JsonArray(tool)
+        };
         var created = SessionTranscript.ToUnixMillis(node?["timestamp"]?.GetValue<string?>());
-        return SessionTranscript.AssistantMessage(new JsonArray(tool), created);
+        if (created is { } c)
+            message["time"] = new JsonObject { ["created"] = c };
+        return message;
     }
 
     private static string ExtractText(JsonNode? content, string blockType)

@@ -53,13 +53,30 @@ public static class CopilotSessionConverter
             var text = data?["content"]?.GetValue<string?>() ?? "";
             if (string.IsNullOrWhiteSpace(text)) return null;
 
-            return SessionTranscript.UserMessage(text, created);
+            var userMessage = new JsonObject
+            {
+                ["type"] = "user",
+                ["text"] = text,
+                ["files"] = new JsonArray(),
+                ["agents"] = new JsonArray()
+            };
+            // "time" is left out when the timestamp is missing or cannot be parsed.
+            if (created is { } userCreated)
+                userMessage["time"] = new JsonObject { ["created"] = userCreated };
+            return userMessage;
         }
 
         var content = BuildContent(data);
         if (content.Count == 0) return null;
 
-        return SessionTranscript.AssistantMessage(content, created);
+        var assistantMessage = new JsonObject
+        {
+            ["type"] = "assistant",
+            ["content"] = content
+        };
+        if (created is { } assistantCreated)
+            assistantMessage["time"] = new JsonObject { ["created"] = assistantCreated };
+        return assistantMessage;
     }
 
     /// <summary>

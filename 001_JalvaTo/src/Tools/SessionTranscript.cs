@@ -5,7 +5,7 @@ namespace JalvaTo.Tools;
 
 /// <summary>
 /// What the Claude, Codex and Copilot session converters share: reading a JSONL transcript into
-/// the shared conversation format, its user and assistant messages, and the timestamps of its lines.
+/// the shared conversation format, and reading the timestamps of its lines.
 /// </summary>
 internal static class SessionTranscript
 {
@@ -46,30 +46,6 @@ internal static class SessionTranscript
             },
             ["messages"] = messages
         };
-    }
-
-    /// <summary>A user message of the shared format.</summary>
-    public static JsonObject UserMessage(string text, long? created) => WithTime(new JsonObject
-    {
-        ["type"] = "user",
-        ["text"] = text,
-        ["files"] = new JsonArray(),
-        ["agents"] = new JsonArray()
-    }, created);
-
-    /// <summary>An assistant message of the shared format.</summary>
-    public static JsonObject AssistantMessage(JsonArray content, long? created) => WithTime(new JsonObject
-    {
-        ["type"] = "assistant",
-        ["content"] = content
-    }, created);
-
-    private static JsonObject WithTime(JsonObject message, long? created)
-    {
-        // "time" is left out when the timestamp is missing or cannot be parsed.
-        if (created is { } c)
-            message["time"] = new JsonObject { ["created"] = c };
-        return message;
     }
 
     public static long? ToUnixMillis(string? isoTimestamp)
