@@ -59,7 +59,39 @@ public static class ClaudeSessionConverter
     }
 
     public static JsonNode ConvertTranscript(string transcriptPath, string sessionId)
-        => SessionTranscript.Convert(transcriptPath, "claude", sessionId, node => BuildMessage(node, sessionId));
+    {
+        var messages = new JsonArray();
+        foreach (var line in File.ReadLines(transcriptPath))
+        {
+            // Blank lines and lines that fail to parse are skipped, so one bad line does not lose
+            // the rest of the transcript.
+            if (string.IsNullOrWhiteSpace(line)) continue;
+
+            JsonNode? node;
+            try
+            {
+                node = JsonNode.Parse(line);
+            }
+            catch
+            {
+                continue;
+            }
+
+            var message = BuildMessage(node, sessionId);
+            if (message != null) messages.Add(message);
+        }
+
+        return new JsonObject
+        {
+            ["info"] = new JsonObject
+            {
+                ["agent"] = "claude",
+                ["sessionId"] = sessionId,
+                ["source"] = "claude-jsonl"
+            },
+            ["messages"] = messages
+        };
+    }
 
     private static List<string> GetProjectsRoots()
     {
@@ -87,7 +119,7 @@ public static class ClaudeSessionConverter
         var role = message?["role"]?.GetValue<string?>() ?? "";
         if (role != "user" && role != "assistant") return null;
 
-        var created = SessionTranscript.ToUnixMillis(node?["timestamp"]?.GetValue<string?>());
+        var created = ToUnixMillis(node?["timestamp"]?.GetValue<string?>());
 
         if (role == "user")
         {
@@ -196,5 +228,14 @@ public static class ClaudeSessionConverter
         }
 
         return null;
+    }
+
+    private static long? ToUnixMillis(string? isoTimestamp)
+    {
+        if (string.IsNullOrEmpty(isoTimestamp)) return null;
+        // A timestamp without an offset is read as local time. Returns null when the timestamp is
+        // missing or unparsable.
+        if (!DateTimeOffset.TryParse(isoTimestamp, out var parsed)) return null;
+        return parsed.ToUnixTimeMilliseconds();
     }
 }

@@ -43,7 +43,37 @@ public static class CodexSessionConverter
     }
 
     public static JsonNode ConvertTranscript(string transcriptPath, string sessionId)
-        => SessionTranscript.Convert(transcriptPath, "codex", sessionId, node => BuildMessage(node, sessionId));
+    {
+        var messages = new JsonArray();
+        foreach (var line in File.ReadLines(transcriptPath))
+        {
+            if (string.IsNullOrWhiteSpace(line)) continue;
+
+            JsonNode? node;
+            try
+            {
+                node = JsonNode.Parse(line);
+            }
+            catch
+            {
+                continue;
+            }
+
+            var message = BuildMessage(node, sessionId);
+            if (message != null) messages.Add(message);
+        }
+
+        return new JsonObject
+        {
+            ["info"] = new JsonObject
+            {
+                ["agent"] = "codex",
+                ["sessionId"] = sessionId,
+                ["source"] = "codex-jsonl"
+            },
+            ["messages"] = messages
+        };
+    }
 
     private static List<string> GetSessionsRoots()
     {
@@ -77,7 +107,7 @@ public static class CodexSessionConverter
         var role = payload?["role"]?.GetValue<string?>() ?? "";
         if (role != "user" && role != "assistant") return null;
 
-        var created = SessionTranscript.ToUnixMillis(node?["timestamp"]?.GetValue<string?>());
+        var created = ToUnixMillis(node?["timestamp"]?.GetValue<string?>());
 
         if (role == "user")
         {
@@ -149,7 +179,7 @@ public static class CodexSessionConverter
             ["type"] = "assistant",
             ["content"] = new JsonArray(tool)
         };
-        var created = SessionTranscript.ToUnixMillis(node?["timestamp"]?.GetValue<string?>());
+        var created = ToUnixMillis(node?["timestamp"]?.GetValue<string?>());
         if (created is { } c)
             message["time"] = new JsonObject { ["created"] = c };
         return message;
@@ -185,5 +215,14 @@ public static class CodexSessionConverter
             result.Add(new JsonObject { ["type"] = "text", ["text"] = text });
         }
         return result;
+    }
+
+    private static long? ToUnixMillis(string? isoTimestamp)
+    {
+        if (string.IsNullOrEmpty(isoTimestamp)) return null;
+        // A timestamp without an offset is read as local time. Returns null when the timestamp is
+        // missing or unparsable.
+        if (!DateTimeOffset.TryParse(isoTimestamp, out var parsed)) return null;
+        return parsed.ToUnixTimeMilliseconds();
     }
 }

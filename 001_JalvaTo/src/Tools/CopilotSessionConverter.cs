@@ -36,7 +36,39 @@ public static class CopilotSessionConverter
     }
 
     public static JsonNode ConvertTranscript(string transcriptPath, string sessionId)
-        => SessionTranscript.Convert(transcriptPath, "copilot", sessionId, BuildMessage);
+    {
+        var messages = new JsonArray();
+        foreach (var line in File.ReadLines(transcriptPath))
+        {
+            // Blank lines and lines that fail to parse are skipped, so one bad line does not lose
+            // the rest of the transcript.
+            if (string.IsNullOrWhiteSpace(line)) continue;
+
+            JsonNode? node;
+            try
+            {
+                node = JsonNode.Parse(line);
+            }
+            catch
+            {
+                continue;
+            }
+
+            var message = BuildMessage(node);
+            if (message != null) messages.Add(message);
+        }
+
+        return new JsonObject
+        {
+            ["info"] = new JsonObject
+            {
+                ["agent"] = "copilot",
+                ["sessionId"] = sessionId,
+                ["source"] = "copilot-jsonl"
+            },
+            ["messages"] = messages
+        };
+    }
 
     private static JsonObject? BuildMessage(JsonNode? node)
     {
@@ -44,7 +76,7 @@ public static class CopilotSessionConverter
         if (type != "user.message" && type != "assistant.message") return null;
 
         var data = node?["data"];
-        var created = SessionTranscript.ToUnixMillis(node?["timestamp"]?.GetValue<string?>());
+        var created = ToUnixMillis(node?["timestamp"]?.GetValue<string?>());
 
         if (type == "user.message")
         {
@@ -113,5 +145,14 @@ public static class CopilotSessionConverter
         }
 
         return result;
+    }
+
+    private static long? ToUnixMillis(string? isoTimestamp)
+    {
+        if (string.IsNullOrEmpty(isoTimestamp)) return null;
+        // A timestamp without an offset is read as local time. Returns null when the timestamp is
+        // missing or unparsable.
+        if (!DateTimeOffset.TryParse(isoTimestamp, out var parsed)) return null;
+        return parsed.ToUnixTimeMilliseconds();
     }
 }
