@@ -13,10 +13,21 @@ public static class CollectionViewSortHelper
     public static void ResetViewSort(IEnumerable source)
     {
         var view = CollectionViewSource.GetDefaultView(source);
-        // Clearing sort descriptions during a pending add or edit throws
-        // InvalidOperationException, so any pending transaction is cancelled first.
         if (view is IEditableCollectionView editableView)
-            CancelPending(editableView);
+        {
+            try
+            {
+                // Clearing sort descriptions during a pending add or edit throws
+                // InvalidOperationException, so any pending transaction is cancelled first.
+                if (editableView.IsAddingNew)
+                    editableView.CancelNew();
+                if (editableView.IsEditingItem)
+                    editableView.CancelEdit();
+            }
+            catch
+            {
+            }
+        }
 
         try
         {
@@ -28,7 +39,16 @@ public static class CollectionViewSortHelper
             // failure reaches the caller.
             if (view is IEditableCollectionView editableView2)
             {
-                CancelPending(editableView2);
+                try
+                {
+                    if (editableView2.IsAddingNew)
+                        editableView2.CancelNew();
+                    if (editableView2.IsEditingItem)
+                        editableView2.CancelEdit();
+                }
+                catch
+                {
+                }
                 view.SortDescriptions.Clear();
             }
         }
@@ -51,27 +71,19 @@ public static class CollectionViewSortHelper
             }
             catch
             {
-                CancelPending(editableView);
+                try
+                {
+                    if (editableView.IsAddingNew)
+                        editableView.CancelNew();
+                    if (editableView.IsEditingItem)
+                        editableView.CancelEdit();
+                }
+                catch
+                {
+                }
             }
         }
 
         collection.Clear();
-    }
-
-    /// <summary>
-    /// Cancels a pending add or edit on the view. A failure to cancel is ignored.
-    /// </summary>
-    private static void CancelPending(IEditableCollectionView editableView)
-    {
-        try
-        {
-            if (editableView.IsAddingNew)
-                editableView.CancelNew();
-            if (editableView.IsEditingItem)
-                editableView.CancelEdit();
-        }
-        catch
-        {
-        }
     }
 }
