@@ -83,4 +83,27 @@ public class AgentArgsTests : IDisposable
         // The generic launcher has no built-in form, so it starts nothing.
         Assert.DoesNotContain("agy", File.ReadAllText(log)[logged..]);
     }
+
+    [Theory]
+    [InlineData("opencode")]
+    [InlineData("codex")]
+    [InlineData("claude")]
+    [InlineData("copilot")]
+    [InlineData("agy")]
+    public async Task SessionExportAndDelete_ByCommand_EndThoughTheAgentFillsStderr_AndAnUnwritableExportIsFalse(string agent)
+    {
+        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "AiAgents.jsonc"), $$"""
+            [ { "Command": "{{agent}}", "SessionExportArg": "export <session-id>", "SessionExportImpl": "C",
+                "SessionDeleteArg": "delete <session-id>", "SessionDeleteImpl": "C" } ]
+            """);
+        File.WriteAllText(Path.Combine(_root, "bin", agent), "#!/bin/sh\nhead -c 300000 /dev/zero | tr '\\0' e >&2\necho \"$1 $2\"\n");
+        var launcher = AgentLauncherFactory.Create(agent);
+        var output = Path.Combine(_root, "out", "s1.json");
+
+        Assert.True(await launcher.ExportSessionAsync("s1", output, _project).WaitAsync(TimeSpan.FromSeconds(30)));
+        Assert.Equal("export s1\n", File.ReadAllText(output));
+        Assert.True(await launcher.DeleteSessionAsync("s1", _project).WaitAsync(TimeSpan.FromSeconds(30)));
+        // The export's output path is a folder: the write fails and is reported, not thrown.
+        Assert.False(await launcher.ExportSessionAsync("s1", _project, _project));
+    }
 }

@@ -89,4 +89,16 @@ public class HarnessTests : IDisposable
         Assert.Equal("260310_Taro_001_BUG.md", Assert.Single(loaded.TrackingDetails).ReportFile);
         Assert.Empty(Json_HarnessWBS.Load(_p, Path.Combine("harness", "ADR_None.jsonc")));
     }
+
+    [Fact]
+    public void WbsRow_CopiedAsM08Does_KeepsItsNotes_ButNotItsTrackedReports()
+    {
+        var item = new HarnessWbsEntity { WbsCode = "A1", Remarks = "r", MachineCheck = "m", SpecialNotes = "s" };
+        item.TrackingDetails.Add(new HarnessWbsDetailEntity { ReportFile = "x.md" });
+
+        var copy = item.Clone();
+
+        Assert.Equal(("A1", "r", "m", "s"), (copy.WbsCode, copy.Remarks, copy.MachineCheck, copy.SpecialNotes));
+        Assert.Empty(copy.TrackingDetails);
+    }
 }

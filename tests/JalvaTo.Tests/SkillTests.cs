@@ -72,6 +72,21 @@ public class SkillTests : IDisposable
     }
 
     [Fact]
+    public void Command_RenamedToAnotherName_Moves_AndToItsOwnNameStays()
+    {
+        var dir = Path.Combine(_work, ".opencode", "commands");
+        TestEnv.WriteFile(Path.Combine(dir, "ship.md"), "old");
+        TestEnv.WriteFile(Path.Combine(dir, "go.md"), "new");
+        var files = new CommandFileService();
+
+        files.RenameCommand(_work, "go", "go");
+        files.RenameCommand(_work, "go", "ship");
+
+        Assert.Equal("new", File.ReadAllText(Path.Combine(dir, "ship.md")));
+        Assert.False(File.Exists(Path.Combine(dir, "go.md")));
+    }
+
+    [Fact]
     public void SavingOneViewsMetadata_KeepsTheOtherViewsRecords_SoTheSkillStaysShared()
     {
         // M01 saves the rows of the view shown: first the skills, then the commands.

@@ -53,6 +53,14 @@ public class TemplateTests : IDisposable
         Assert.Equal("", Json_TimelineTemplate.GetKbn(Path.Combine(_p, "none"), "Err.md"));
     }
 
+    [Fact]
+    public void Lookup_MigratesALegacyTemplateJson_LeftAloneInTheTemplateFolder()
+    {
+        TestEnv.WriteFile(Dir("Template.json"), """{ "Err.md": { "Kbn": "ERR", "TargetList": "A" } }""");
+
+        Assert.Equal(("ERR", "A"), (Json_TimelineTemplate.GetKbn(_p, "Err.md"), Json_TimelineTemplate.GetTargetList(_p, "Err.md")));
+    }
+
     [Theory]
     [InlineData("Template.jsonc", true)]
     [InlineData("template_daily.JSON", true)]

@@ -85,13 +85,14 @@ namespace JalvaTo.Data
                 return merged;
             }
 
+            // A legacy Template.json is migrated first, so the main file is among the *.jsonc listed.
+            new JsonRepository(projectPath, FileName, OldFileName).EnsureMigration();
             // Only *.jsonc files are merged, although IsDataFile also accepts .json. Files are
             // taken in name order, and a later file overrides keys from an earlier one.
             foreach (string file in Directory.GetFiles(templateDir, "Template*.jsonc").OrderBy(Path.GetFileName))
             {
                 string? fileName = Path.GetFileName(file);
                 if (fileName is null) { continue; }
-                // Loading through Load gives Template.jsonc its migration here as well.
                 foreach (var kv in Load(projectPath, $@"timeline/Template/{fileName}"))
                 {
                     merged[kv.Key] = kv.Value;

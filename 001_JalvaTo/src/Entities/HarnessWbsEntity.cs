@@ -271,6 +271,7 @@ namespace JalvaTo.Entities
 				EndDate = this.EndDate,
 				Progress = this.Progress,
 				Status = this.Status,
+				Remarks = this.Remarks,
 				TOCLvl1 = this.TOCLvl1,
 				TOCLvl2 = this.TOCLvl2,
 				TOCLvl3 = this.TOCLvl3,
@@ -282,9 +283,11 @@ namespace JalvaTo.Entities
 				ComplianceSample = this.ComplianceSample,
 				CommonParts = this.CommonParts,
 				StandardProcessing = this.StandardProcessing,
+				MachineCheck = this.MachineCheck,
 				RulesFile = this.RulesFile,
 				Skill = this.Skill,
 				UpdatedDate = this.UpdatedDate,
+				SpecialNotes = this.SpecialNotes,
 				RulesFileExists = this.RulesFileExists,
 				TrackingDetails = new List<HarnessWbsDetailEntity>()
 			};

@@ -168,10 +168,11 @@ public class CommandFileService
         var oldPath = Path.Combine(commandsDir, oldName + ".md");
         var newPath = Path.Combine(commandsDir, newName + ".md");
         // A missing source file is a silent no-op. An existing target is deleted first because
-        // File.Move throws when the destination exists.
+        // File.Move throws when the destination exists, unless it is the source itself (the same
+        // name, or only its letter case changed).
         if (!File.Exists(oldPath))
             return;
-        if (File.Exists(newPath))
+        if (File.Exists(newPath) && !string.Equals(oldPath, newPath, StringComparison.OrdinalIgnoreCase))
             File.Delete(newPath);
         File.Move(oldPath, newPath);
     }

@@ -97,7 +97,14 @@ namespace JalvaTo.Services.Common
             }
 
             if (setting != null && setting.SessionExportImpl == "C" && !string.IsNullOrWhiteSpace(setting.SessionExportArg))
-                return await ExportViaCommandAsync(sessionId, outputPath, projectPath, setting);
+            {
+                try { return await ExportViaCommandAsync(sessionId, outputPath, projectPath, setting); }
+                catch (Exception ex)
+                {
+                    _logger.LogCommand(LogKbn, "Start", _command + " export " + sessionId, -1, ex.Message);
+                    return false;
+                }
+            }
 
             var transcript = ClaudeSessionConverter.FindTranscript(sessionId);
             if (string.IsNullOrEmpty(transcript))
@@ -146,8 +153,9 @@ namespace JalvaTo.Services.Common
             }
 
             // Standard output is taken as the export content.
-            var output = await process.StandardOutput.ReadToEndAsync();
+            var outputRead = process.StandardOutput.ReadToEndAsync();
             var error = await process.StandardError.ReadToEndAsync();
+            var output = await outputRead;
             await process.WaitForExitAsync();
             _logger.LogCommand(LogKbn, "Start", cli, process.ExitCode, error);
 
@@ -246,8 +254,9 @@ namespace JalvaTo.Services.Common
                     return false;
                 }
                 // Output is drained but ignored; only the exit code and stderr matter.
-                await process.StandardOutput.ReadToEndAsync();
+                var outputRead = process.StandardOutput.ReadToEndAsync();
                 var commandError = await process.StandardError.ReadToEndAsync();
+                await outputRead;
                 await process.WaitForExitAsync();
                 _logger.LogCommand(LogKbn, "Start", cli, process.ExitCode, commandError);
                 return process.ExitCode == 0;

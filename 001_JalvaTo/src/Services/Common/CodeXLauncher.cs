@@ -128,7 +128,14 @@ namespace JalvaTo.Services.Common
             }
 
             if (setting != null && setting.SessionExportImpl == "C" && !string.IsNullOrWhiteSpace(setting.SessionExportArg))
-                return await ExportViaCommandAsync(sessionId, outputPath, projectPath, setting);
+            {
+                try { return await ExportViaCommandAsync(sessionId, outputPath, projectPath, setting); }
+                catch (Exception ex)
+                {
+                    _logger.LogCommand(LogKbn, "Start", _command + " export " + sessionId, -1, ex.Message);
+                    return false;
+                }
+            }
 
             var transcriptPath = CodexSessionConverter.FindTranscript(sessionId);
             if (string.IsNullOrEmpty(transcriptPath))
@@ -179,8 +186,9 @@ namespace JalvaTo.Services.Common
                 _logger.LogCommand(LogKbn, "Start", cli, -1, "Process.Start returned null");
                 return false;
             }
-            var output = await process.StandardOutput.ReadToEndAsync();
+            var outputRead = process.StandardOutput.ReadToEndAsync();
             var error = await process.StandardError.ReadToEndAsync();
+            var output = await outputRead;
             await process.WaitForExitAsync();
             // Stderr is logged whatever the exit code.
             _logger.LogCommand(LogKbn, "Start", cli, process.ExitCode, error);
@@ -218,8 +226,9 @@ namespace JalvaTo.Services.Common
                 _logger.LogCommand(LogKbn, "Start", cli, -1, "Process.Start returned null");
                 return false;
             }
-            await process.StandardOutput.ReadToEndAsync();
+            var outputRead = process.StandardOutput.ReadToEndAsync();
             var error = await process.StandardError.ReadToEndAsync();
+            await outputRead;
             await process.WaitForExitAsync();
             _logger.LogCommand(LogKbn, "Start", cli, process.ExitCode, error);
             // Stdout is read and discarded only so the process can finish; success depends only on

@@ -170,7 +170,12 @@ public class CopilotLauncher : IAgentLauncher
         {
             // Only "C" with a non-blank SessionExportArg runs the CLI. Any other value converts
             // the local transcript.
-            return await this.ExportViaCommandAsync(sessionId, outputPath, projectPath, setting);
+            try { return await this.ExportViaCommandAsync(sessionId, outputPath, projectPath, setting); }
+            catch (Exception ex)
+            {
+                this._logger.LogCommand(LogKbn, "Start", $"{this._command} export {sessionId}", -1, ex.Message);
+                return false;
+            }
         }
 
         var transcript = CopilotSessionConverter.FindTranscript(sessionId);
@@ -231,8 +236,9 @@ public class CopilotLauncher : IAgentLauncher
         }
 
         // Standard output becomes the export file content. Standard error is only logged.
-        var output = await process.StandardOutput.ReadToEndAsync();
+        var outputRead = process.StandardOutput.ReadToEndAsync();
         var error = await process.StandardError.ReadToEndAsync();
+        var output = await outputRead;
         await process.WaitForExitAsync();
 
         this._logger.LogCommand(LogKbn, "Start", cli, process.ExitCode, error);
@@ -281,8 +287,9 @@ public class CopilotLauncher : IAgentLauncher
         }
 
         // Output is read and discarded before waiting for exit.
-        await process.StandardOutput.ReadToEndAsync();
+        var outputRead = process.StandardOutput.ReadToEndAsync();
         var error = await process.StandardError.ReadToEndAsync();
+        await outputRead;
         await process.WaitForExitAsync();
 
         this._logger.LogCommand(LogKbn, "Start", cli, process.ExitCode, error);

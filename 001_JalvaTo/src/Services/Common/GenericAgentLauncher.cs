@@ -115,17 +115,19 @@ public class GenericAgentLauncher : IAgentLauncher
         if (!string.IsNullOrEmpty(projectPath) && Directory.Exists(projectPath))
             psi.WorkingDirectory = projectPath;
 
-        var p = Process.Start(psi);
+        Process? p = null;
         try
         {
+            p = Process.Start(psi);
             if (p == null)
             {
                 _logger.LogCommand(LogKbn, "Start", cliLog, -1, "Process.Start returned null");
                 return false;
             }
             // Both streams are read to the end before the exit code is checked.
-            var output = await p.StandardOutput.ReadToEndAsync();
+            var outputRead = p.StandardOutput.ReadToEndAsync();
             var error = await p.StandardError.ReadToEndAsync();
+            var output = await outputRead;
             await p.WaitForExitAsync();
             _logger.LogCommand(LogKbn, "Start", cliLog, p.ExitCode, error);
             // On a non-zero exit no file is written, so any file already at outputPath stays as it
@@ -134,6 +136,12 @@ public class GenericAgentLauncher : IAgentLauncher
             // The whole standard output is written as the export, replacing any existing file.
             await File.WriteAllTextAsync(outputPath, output);
             return true;
+        }
+        catch (Exception ex)
+        {
+            // A missing command or an unwritable output file is logged and reported as false.
+            _logger.LogCommand(LogKbn, "Start", cliLog, -1, ex.Message);
+            return false;
         }
         finally
         {
@@ -172,8 +180,9 @@ public class GenericAgentLauncher : IAgentLauncher
                 return false;
             }
             // The output is drained and discarded. Success depends only on exit code 0.
-            await p.StandardOutput.ReadToEndAsync();
+            var outputRead = p.StandardOutput.ReadToEndAsync();
             var error = await p.StandardError.ReadToEndAsync();
+            await outputRead;
             await p.WaitForExitAsync();
             _logger.LogCommand(LogKbn, "Start", cliLog, p.ExitCode, error);
             return p.ExitCode == 0;

@@ -162,9 +162,10 @@ public class OpenCodeService : IAgentLauncher
             psi.WorkingDirectory = projectPath;
         }
 
-        var process = Process.Start(psi);
+        Process? process = null;
         try
         {
+            process = Process.Start(psi);
             if (process == null)
             {
                 _logger.LogCommand(LogKbn, "Start", cli, -1, "Process.Start returned null");
@@ -172,8 +173,9 @@ public class OpenCodeService : IAgentLauncher
             }
 
             // Standard output becomes the file content. Standard error is only logged.
-            string output = await process.StandardOutput.ReadToEndAsync();
+            var outputRead = process.StandardOutput.ReadToEndAsync();
             string error = await process.StandardError.ReadToEndAsync();
+            string output = await outputRead;
             await process.WaitForExitAsync();
 
             _logger.LogCommand(LogKbn, "Start", cli, process.ExitCode, error);
@@ -187,6 +189,12 @@ public class OpenCodeService : IAgentLauncher
             // at outputPath as it was.
             await File.WriteAllTextAsync(outputPath, output);
             return true;
+        }
+        catch (Exception ex)
+        {
+            // A missing command or an unwritable output file is logged and reported as false.
+            _logger.LogCommand(LogKbn, "Start", cli, -1, ex.Message);
+            return false;
         }
         finally
         {
@@ -235,8 +243,9 @@ public class OpenCodeService : IAgentLauncher
             }
 
             // Output is read and thrown away. Only the exit code decides the result.
-            await process.StandardOutput.ReadToEndAsync();
+            var outputRead = process.StandardOutput.ReadToEndAsync();
             string error = await process.StandardError.ReadToEndAsync();
+            await outputRead;
             await process.WaitForExitAsync();
 
             _logger.LogCommand(LogKbn, "Start", cli, process.ExitCode, error);
