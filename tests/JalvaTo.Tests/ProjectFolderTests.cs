@@ -56,6 +56,24 @@ public class ProjectFolderTests : IDisposable
         Assert.Equal(("deploy", "C1", true, "r"), (meta.SkillName, meta.ProjectCode, meta.IsCommon, meta.Remarks));
     }
 
+    [Fact]
+    public void AProjectFileLockedWhileTheListLoads_IsNotOverwrittenByTheNextSave()
+    {
+        var p1 = Path.Combine(_root, "one");
+        var one = Folder(p1, "One", "C1");
+        one.Agent = "codex";
+        var service = new DataService();
+        service.Save([one]);
+
+        List<ProjectFolder> loaded;
+        using (new FileStream(ProjectFile(p1), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            loaded = service.Load();
+        service.Save(loaded);
+
+        Assert.Equal(("One", "codex"), (Json_ProjectFolder.LoadForProject(p1).Name, Json_ProjectFolder.LoadForProject(p1).Agent));
+        Assert.Equal("codex", Assert.Single(service.Load()).Agent);
+    }
+
     [Theory]
     [InlineData("{ \"ProjectCode\": \"OWN\" }", "OWN")]
     [InlineData("{ broken", "OCL")]

@@ -33,6 +33,7 @@ namespace JalvaTo.Entities
 				{
 					_reportFile = value;
 					OnPropertyChanged(nameof(ReportFile));
+					OnPropertyChanged(nameof(HasReport));
 				}
 			}
 		}

@@ -151,10 +151,9 @@ public static class DataGridExtensions
         if (VisualTreeHelperExtensions.FindVisualParent<ComboBox>(element) != null)
             return true;
 
-        // This checks the grid's current column, not the column under the mouse. LoadContent
-        // builds a new instance of the template on each call, only so its root type can be
-        // inspected.
-        if (dg.CurrentColumn is DataGridTemplateColumn tc && tc.CellEditingTemplate is DataTemplate dt
+        // This checks the column of the cell under the mouse. LoadContent builds a new instance of
+        // the template on each call, only so its root type can be inspected.
+        if (VisualTreeHelperExtensions.FindVisualParent<DataGridCell>(element)?.Column is DataGridTemplateColumn tc && tc.CellEditingTemplate is DataTemplate dt
             && dt.LoadContent() is ComboBox)
             return true;
 

@@ -1007,7 +1007,7 @@ public class M01_MainViewModel : NotifyPropertyChangedBase
             MessageBoxButton.YesNo, MessageBoxImage.Question);
         if (result == MessageBoxResult.Yes)
         {
-            _commandFileService.RemoveCommand(SelectedProjectFolder.Path, SelectedSessionCommand.Name);
+            _commandFileService.RemoveCommand(SelectedProjectFolder.ResolvedPath, SelectedSessionCommand.Name);
             UpdateSessionCommands();
             MessageBox.Show(Messages.MSG_DELETED_SESSION, Captions.Default.LBL0003,
                 MessageBoxButton.OK, MessageBoxImage.Information);

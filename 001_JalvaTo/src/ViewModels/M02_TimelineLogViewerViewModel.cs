@@ -635,6 +635,17 @@ namespace JalvaTo.ViewModels
             }
         }
 
+        /// <summary> フォルダ監視中かどうか </summary>
+        public bool IsFolderWatching => _folderWatchers.Count > 0;
+
+        /// <summary> 停止した監視を、閉じずに残る画面のために再開する </summary>
+        public void ResumeWatches(bool folderWatch)
+        {
+            if (folderWatch) StartFolderWatch();
+            UpdateHandlingWatchForSelection();
+            UpdateSummaryWatchForSelection();
+        }
+
         /// <summary> フォルダ監視を停止する </summary>
         public void StopFolderWatch()
         {
@@ -1639,11 +1650,11 @@ namespace JalvaTo.ViewModels
                     if (_toDate.HasValue && fileDt.Value > _toDate.Value)
                         continue;
 
-                    // The file is read once here and parsed separately. A parse failure is logged
-                    // and the whole file is skipped, so none of its rows appear in the list.
-                    string fileContent = File.ReadAllText(logFile);
+                    // The file is read once here and parsed separately. A read or parse failure is
+                    // logged and the whole file is skipped, so none of its rows appear in the list.
                     try
                     {
+                        string fileContent = File.ReadAllText(logFile);
                         foreach (var entry in TimelineLogParser.ParseAllEntries(fileContent, logFile))
                         {
                             if (entry != null)

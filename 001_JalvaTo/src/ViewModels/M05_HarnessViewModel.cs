@@ -275,7 +275,9 @@ public class M05_HarnessViewModel : NotifyPropertyChangedBase
                 {
                     var seg = segments[i];
                     var isLast = i == segments.Length - 1;
-                    var existing = current.Children.FirstOrDefault(c => c.Name == seg);
+                    // A rule's own node is never shared: another rule of the same name gets a node
+                    // of its own, and only a branch without an Id can take the rule over.
+                    var existing = current.Children.FirstOrDefault(c => c.Name == seg && (!isLast || string.IsNullOrEmpty(c.Id)));
                     if (existing == null)
                     {
                         existing = new HarnessTreeItem

@@ -161,6 +161,8 @@ public class M06_VersionDetailViewModel : NotifyPropertyChangedBase
         LoadData();
     }
 
+    private readonly HashSet<RevisionDetailEntity> _subscribedRevisions = new(ReferenceEqualityComparer.Instance);
+
     private void SubscribeToVersionEntity(VersionDetailEntity entity)
     {
         entity.PropertyChanged += (_, e) =>
@@ -320,6 +322,8 @@ public class M06_VersionDetailViewModel : NotifyPropertyChangedBase
 
     private void SubscribeToRevisionEntity(RevisionDetailEntity entity)
     {
+        // A version's rows are listed again on each selection; each row is subscribed once.
+        if (!_subscribedRevisions.Add(entity)) return;
         entity.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName == nameof(RevisionDetailEntity.ReportFile))
@@ -372,8 +376,9 @@ public class M06_VersionDetailViewModel : NotifyPropertyChangedBase
             RevisionDetails.SafeClear();
             foreach (var entity in filtered)
             {
-                SubscribeToRevisionEntity(entity);
+                // The flag is set before the subscription, so the check itself marks nothing dirty.
                 UpdateReportFileExistence(entity);
+                SubscribeToRevisionEntity(entity);
                 RevisionDetails.Add(entity);
             }
             OnPropertyChanged(nameof(RevisionDetails));

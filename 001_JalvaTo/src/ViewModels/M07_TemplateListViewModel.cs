@@ -743,7 +743,7 @@ namespace JalvaTo.ViewModels
         /// <summary>
         /// Builds text for pasting into a command prompt. The /tr value is quoted, so its inner
         /// quotes are written as \" for schtasks. With project folder Foo at C:\P\Foo and file
-        /// Daily.md: /tn "Foo-Daily" /tr "...\JalvaTo_CLI.exe \"C:\P\Foo\" --timeline_template
+        /// Daily.md: /tn "Foo-Daily" /tr "\"...\JalvaTo_CLI.exe\" \"C:\P\Foo\" --timeline_template
         /// \"Daily.md\"" /sc daily /st 12:00.
         /// </summary>
         private void CopySchtasks()
@@ -757,7 +757,7 @@ namespace JalvaTo.ViewModels
             string taskName = $"{projectFolderName}-{Path.GetFileNameWithoutExtension(SelectedItem.FileName)}";
             string escapedProjectPath = _projectPath.Replace("\"", "\\\"");
             string escapedCliExePath = cliExePath.Replace("\"", "\\\"");
-            string taskRunCommand = $"{escapedCliExePath} \\\"{escapedProjectPath}\\\" --timeline_template \\\"{SelectedItem.FileName}\\\"";
+            string taskRunCommand = $"\\\"{escapedCliExePath}\\\" \\\"{escapedProjectPath}\\\" --timeline_template \\\"{SelectedItem.FileName}\\\"";
             string schtasksCmd = $"schtasks /create /tn \"{taskName}\" /tr \"{taskRunCommand}\" /sc daily /st 12:00";
 
             Clipboard.SetText(schtasksCmd);

@@ -711,8 +711,12 @@ namespace JalvaTo.ViewModels
             entity.RulesFileExists = File.Exists(filePath);
         }
 
+        private readonly HashSet<HarnessWbsDetailEntity> _subscribedDetails = new(ReferenceEqualityComparer.Instance);
+
         private void SubscribeToTrackingEntity(HarnessWbsDetailEntity entity)
         {
+            // A row's details are listed again on each selection; each detail is subscribed once.
+            if (!_subscribedDetails.Add(entity)) return;
             entity.PropertyChanged += (_, e) =>
             {
                 if (e.PropertyName == nameof(HarnessWbsDetailEntity.ReportFile))
@@ -776,8 +780,9 @@ namespace JalvaTo.ViewModels
                 _trackingDetails.SafeClear();
                 foreach (var detail in details)
                 {
-                    SubscribeToTrackingEntity(detail);
+                    // The flag is set before the subscription, so the check itself marks nothing dirty.
                     UpdateReportFileExistence(detail);
+                    SubscribeToTrackingEntity(detail);
                     _trackingDetails.Add(detail);
                 }
                 OnPropertyChanged(nameof(TrackingDetails));

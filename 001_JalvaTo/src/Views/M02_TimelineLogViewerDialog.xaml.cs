@@ -83,6 +83,7 @@ namespace JalvaTo.Views
                 // Commits an edit still open in a cell before the watches stop and before IsDirty
                 // is read, so the prompt and a save see the typed value.
                 _viewModel.CommitPendingEdits?.Invoke();
+                bool folderWatching = _viewModel.IsFolderWatching;
                 _viewModel.StopHandlingWatch();
                 _viewModel.StopSummaryWatch();
                 _viewModel.StopFolderWatch();
@@ -96,7 +97,7 @@ namespace JalvaTo.Views
                     MessageBoxImage.Question);
 
                 // Yes saves and then closes, No closes without saving, and Cancel keeps the window
-                // open.
+                // open, with its watches started again.
                 if (result == MessageBoxResult.Yes)
                 {
                     _viewModel.SaveData();
@@ -104,6 +105,7 @@ namespace JalvaTo.Views
                 else if (result == MessageBoxResult.Cancel)
                 {
                     args.Cancel = true;
+                    _viewModel.ResumeWatches(folderWatching);
                 }
             };
         }

@@ -19,6 +19,9 @@ public class DataService
         if (File.Exists(path)) File.Delete(path);
     }
 
+    /// <summary>Project paths whose per-project file could not be read at the last Load.</summary>
+    private static readonly HashSet<string> UnreadProjectPaths = new(StringComparer.OrdinalIgnoreCase);
+
     public List<ProjectFolder> Load()
     {
         var configEntries = Json_OclConfig.Load();
@@ -32,9 +35,15 @@ public class DataService
 
             ProjectFolderEntity projEntity;
             // A per-project file that fails to load becomes an empty entity, so one broken project
-            // does not stop the whole list from loading.
-            try { projEntity = Json_ProjectFolder.LoadForProject(e.Path); }
-            catch { projEntity = new ProjectFolderEntity(); }
+            // does not stop the whole list from loading. The failure is logged, and a file that
+            // could not be read (rather than one that is broken) is not overwritten by Save.
+            try { projEntity = Json_ProjectFolder.LoadForProject(e.Path); UnreadProjectPaths.Remove(e.Path); }
+            catch (Exception ex)
+            {
+                new ErrorService().LogNoStop(ex, "DataService.Load");
+                if (ex is not InvalidOperationException) UnreadProjectPaths.Add(e.Path);
+                projEntity = new ProjectFolderEntity();
+            }
 
             // A code stored in the project's own file wins. The config code is only a fallback.
             if (string.IsNullOrEmpty(projEntity.ProjectCode))
@@ -59,7 +68,8 @@ public class DataService
 
     /// <summary>
     /// The config list is written before the per-project files. A failure in one project file is
-    /// logged and skipped, but a failure saving the config list is not caught here.
+    /// logged and skipped, but a failure saving the config list is not caught here. A project file
+    /// that Load could not read is left as it is.
     /// </summary>
     public void Save(List<ProjectFolder> folders)
     {
@@ -79,7 +89,7 @@ public class DataService
     {
         foreach (var f in folders)
         {
-            if (string.IsNullOrEmpty(f.Path) || string.IsNullOrEmpty(f.ProjectCode)) continue;
+            if (string.IsNullOrEmpty(f.Path) || string.IsNullOrEmpty(f.ProjectCode) || UnreadProjectPaths.Contains(f.Path)) continue;
             try
             {
                 // Only these fields go into the per-project file. The path is not stored in it; it

@@ -22,28 +22,36 @@ public static class PdfExportService
         var webView = new WebView2();
         hostPanel.Children.Add(webView);
         webView.Visibility = Visibility.Hidden;
+        try
+        {
+            await webView.EnsureCoreWebView2Async();
 
-        await webView.EnsureCoreWebView2Async();
+            var tcs = new TaskCompletionSource<bool>();
+            // This is signalled on any navigation result; a failed one ends the export.
+            webView.NavigationCompleted += (_, e) => tcs.TrySetResult(e.IsSuccess);
 
-        var tcs = new TaskCompletionSource();
-        // This is signalled on any navigation result, successful or not.
-        webView.NavigationCompleted += (_, _) => tcs.TrySetResult();
+            webView.CoreWebView2.Navigate(new Uri(htmlPath).AbsoluteUri);
+            if (!await tcs.Task)
+                throw new InvalidOperationException("HTML could not be opened: " + htmlPath);
 
-        webView.CoreWebView2.Navigate(new Uri(htmlPath).AbsoluteUri);
-        await tcs.Task;
+            var printSettings = webView.CoreWebView2.Environment.CreatePrintSettings();
+            printSettings.ShouldPrintBackgrounds = true;
+            // The page is A4 in inches (8.27 × 11.69), with half-inch margins on every side.
+            printSettings.PageWidth = 8.27;
+            printSettings.PageHeight = 11.69;
+            printSettings.MarginTop = 0.5;
+            printSettings.MarginBottom = 0.5;
+            printSettings.MarginLeft = 0.5;
+            printSettings.MarginRight = 0.5;
 
-        var printSettings = webView.CoreWebView2.Environment.CreatePrintSettings();
-        printSettings.ShouldPrintBackgrounds = true;
-        // The page is A4 in inches (8.27 × 11.69), with half-inch margins on every side.
-        printSettings.PageWidth = 8.27;
-        printSettings.PageHeight = 11.69;
-        printSettings.MarginTop = 0.5;
-        printSettings.MarginBottom = 0.5;
-        printSettings.MarginLeft = 0.5;
-        printSettings.MarginRight = 0.5;
-
-        await webView.CoreWebView2.PrintToPdfAsync(pdfPath, printSettings);
-
-        hostPanel.Children.Remove(webView);
+            if (!await webView.CoreWebView2.PrintToPdfAsync(pdfPath, printSettings))
+                throw new InvalidOperationException("PDF could not be written: " + pdfPath);
+        }
+        finally
+        {
+            // The control and its browser process are released whether the export worked or not.
+            hostPanel.Children.Remove(webView);
+            webView.Dispose();
+        }
     }
 }
