@@ -87,16 +87,16 @@ namespace JalvaTo.Data
             {
                 try
                 {
-                    // A failed delete is only logged, and the method still returns without writing
-                    // data.
                     DeleteIfExists(repo.FilePath);
                     DeleteIfExists(Path.Combine(projectPath, OldFileName));
+                    return;
                 }
                 catch (Exception ex)
                 {
+                    // A failed delete is logged, and the data is then written as usual, so the
+                    // next Load does not return the old entries.
                     new ErrorService().LogNoStop(ex, "Json_SkillExtInfo.Save");
                 }
-                return;
             }
 
             repo.EnsureDirectoryExists();

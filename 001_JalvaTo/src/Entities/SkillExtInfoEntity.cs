@@ -52,6 +52,8 @@ namespace JalvaTo.Entities
 			{
 				_projectCode = value;
 				OnPropertyChanged(nameof(ProjectCode));
+				OnPropertyChanged(nameof(DisplayReferenceFolder));
+				OnPropertyChanged(nameof(DisplayReferenceFolderExists));
 			}
 		}
 
@@ -141,7 +143,7 @@ namespace JalvaTo.Entities
 
 		/// <summary>
 		/// The value stored here is what ReferenceFolderExists and DisplayReferenceFolder test.
-		/// Setting it refreshes DisplayReferenceFolder.
+		/// Setting it refreshes DisplayReferenceFolder and DisplayReferenceFolderExists.
 		/// </summary>
 		private string _referenceFolderPath = string.Empty;
 		public string ReferenceProjectCode
@@ -152,6 +154,7 @@ namespace JalvaTo.Entities
 				_referenceFolderPath = value;
 				OnPropertyChanged(nameof(ReferenceProjectCode));
 				OnPropertyChanged(nameof(DisplayReferenceFolder));
+				OnPropertyChanged(nameof(DisplayReferenceFolderExists));
 			}
 		}
 

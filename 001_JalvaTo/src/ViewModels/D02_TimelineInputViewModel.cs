@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.IO;
 
 using JalvaTo.Constants;
@@ -44,11 +45,12 @@ public class D02_TimelineInputViewModel : NotifyPropertyChangedBase
     public D02_TimelineInputViewModel()
     {
         // A caption change re-raises the Kbn list and selection so their labels refresh.
-        Captions.Default.PropertyChanged += (_, __) =>
+        // A weak subscription: the captions outlive this view model and do not keep it alive.
+        PropertyChangedEventManager.AddHandler(Captions.Default, (_, __) =>
         {
             OnPropertyChanged(nameof(KbnOptionItems));
             OnPropertyChanged(nameof(SelectedKbnItem));
-        };
+        }, string.Empty);
     }
 
     static D02_TimelineInputViewModel()

@@ -832,6 +832,7 @@ public class M01_MainViewModel : NotifyPropertyChangedBase
         if (result == MessageBoxResult.Yes)
         {
             ProjectFolders.Remove(SelectedProjectFolder);
+            UpdateProjectFolderRowNos();
             SetDirty();
         }
     }

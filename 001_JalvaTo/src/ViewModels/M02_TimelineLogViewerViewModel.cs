@@ -1444,7 +1444,8 @@ namespace JalvaTo.ViewModels
             // When captions change language, both filter lists are rebuilt so their display names
             // update. Kbn selection is restored by Value, and folder selection by Name, which is
             // the folder key.
-            Captions.Default.PropertyChanged += (_, _) =>
+            // A weak subscription: the captions outlive this view model and do not keep it alive.
+            PropertyChangedEventManager.AddHandler(Captions.Default, (_, _) =>
             {
                 var selectedKbns = new HashSet<string>(KbnFilterOptions.Where(f => f.IsSelected).Select(f => f.Value));
                 var selectedFolders = new HashSet<string>(FolderFilterOptions.Where(f => f.IsSelected).Select(f => f.Name));
@@ -1468,7 +1469,7 @@ namespace JalvaTo.ViewModels
                 OnPropertyChanged(nameof(SelectedKbnSummary));
                 OnPropertyChanged(nameof(SelectedFolderSummary));
                 OnPropertyChanged(nameof(PageInfo));
-            };
+            }, string.Empty);
 
             FlagOptions = new ObservableCollection<FlagOptionItem>
             {

@@ -182,7 +182,8 @@ public class M05_HarnessViewModel : NotifyPropertyChangedBase
 
         // Re-raises the caption-based texts whenever the captions change, so bound labels and the
         // title follow them.
-        Captions.Default.PropertyChanged += (_, _) =>
+        // A weak subscription: the captions outlive this view model and do not keep it alive.
+        PropertyChangedEventManager.AddHandler(Captions.Default, (_, _) =>
         {
             OnPropertyChanged(nameof(SaveToolTip));
             OnPropertyChanged(nameof(OpenHarnessFolderTip));
@@ -190,7 +191,7 @@ public class M05_HarnessViewModel : NotifyPropertyChangedBase
             OnPropertyChanged(nameof(OpenCodeFileTip));
             OnPropertyChanged(nameof(MergeAndOutputTip));
             OnPropertyChanged(nameof(WindowTitle));
-        };
+        }, string.Empty);
 
         LoadData();
     }
@@ -1029,8 +1030,8 @@ public class M05_HarnessViewModel : NotifyPropertyChangedBase
         var newId = dialog.NewId;
         if (newId == oldId) return;
 
-        // Ids only need to be unique within the same Key1. The comparison is case-sensitive and
-        // ignores the item being edited.
+        // The rule and note files of every Key1 share the harness folder under their Id, so an Id
+        // must be unique across all keys, ignoring case. The item being edited is ignored.
         if (IsIdDuplicate(item.Key1, newId, item))
         {
             MessageBox.Show(
@@ -1075,7 +1076,7 @@ public class M05_HarnessViewModel : NotifyPropertyChangedBase
     {
         foreach (var item in items)
         {
-            if (item != excludeItem && item.Key1 == key1 && item.Id == id && !string.IsNullOrEmpty(item.Id))
+            if (item != excludeItem && string.Equals(item.Id, id, StringComparison.OrdinalIgnoreCase) && !string.IsNullOrEmpty(item.Id))
                 return true;
             if (FindIdInTree(item.Children, key1, id, excludeItem))
                 return true;
@@ -1087,7 +1088,8 @@ public class M05_HarnessViewModel : NotifyPropertyChangedBase
     {
         if (File.Exists(sourcePath))
         {
-            if (File.Exists(destPath))
+            // A target that is the source itself, with only its letter case changed, is not deleted.
+            if (File.Exists(destPath) && !string.Equals(sourcePath, destPath, StringComparison.OrdinalIgnoreCase))
                 File.Delete(destPath);
             File.Move(sourcePath, destPath);
         }

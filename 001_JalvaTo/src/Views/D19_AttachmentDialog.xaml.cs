@@ -155,10 +155,10 @@ namespace JalvaTo.Views
             if (string.IsNullOrEmpty(targetDir)) return;
             Directory.CreateDirectory(targetDir);
 
-            var targetPath = TimelineAttachmentManager.GetUniqueFilePath(targetDir, Path.GetFileName(dlg.FileName));
+            // The encoder always writes PNG, so any other extension the user typed is replaced
+            // before the uniqueness check, e.g. "shot.jpg" becomes "shot.png".
+            var targetPath = TimelineAttachmentManager.GetUniqueFilePath(targetDir, Path.ChangeExtension(Path.GetFileName(dlg.FileName), ".png"));
             if (string.IsNullOrEmpty(targetPath)) return;
-            // The encoder always writes PNG, so any other extension the user typed is replaced,
-            // e.g. "shot.jpg" becomes "shot.png".
             if (!string.Equals(Path.GetExtension(targetPath), ".png", StringComparison.OrdinalIgnoreCase))
                 targetPath = Path.ChangeExtension(targetPath, ".png");
 

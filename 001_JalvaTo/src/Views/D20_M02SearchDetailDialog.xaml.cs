@@ -54,8 +54,11 @@ namespace JalvaTo.Views
 
         private void OnCaptionsChanged(object? sender, PropertyChangedEventArgs e)
         {
-            // 言語切替時に再設定
+            // 言語切替時に再設定。Clearing the items resets the filter, so the chosen index is set
+            // again and writes its caption in the new language.
+            var index = AttachmentComboBox.SelectedIndex;
             RefreshAttachmentOptions();
+            AttachmentComboBox.SelectedIndex = index;
             SyncAttachmentSelection();
         }
 

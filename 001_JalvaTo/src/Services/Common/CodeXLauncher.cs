@@ -271,8 +271,10 @@ namespace JalvaTo.Services.Common
 
         private static string BuildPathArgs(string projectPath)
         {
-            // Embedded quotes become \". For example, C:\a"b becomes -C "C:\a\"b".
+            // Embedded quotes become \". For example, C:\a"b becomes -C "C:\a\"b". Trailing
+            // backslashes are doubled so they do not escape the closing quote: C:\ becomes "C:\\".
             var escaped = projectPath.Replace("\"", "\\\"");
+            escaped = System.Text.RegularExpressions.Regex.Replace(escaped, @"(\\+)$", "$1$1");
             return "-C \"" + escaped + "\"";
         }
 

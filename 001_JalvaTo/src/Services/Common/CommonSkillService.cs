@@ -303,7 +303,12 @@ public class CommonSkillService
                 string.Equals(d.Version, source.Version, StringComparison.OrdinalIgnoreCase));
 
         var targetVersions = Json_VersionDetail.LoadForUpdate(targetProjectPath);
-        // The entry is appended without checking whether the target already has this version.
+        // A version the target already records (a re-import) keeps its entry; no second one is added.
+        if (targetVersions.Any(d =>
+                string.Equals(d.ProjectCode, targetProjectCode, StringComparison.OrdinalIgnoreCase) &&
+                string.Equals(d.SkillName, source.SkillName, StringComparison.OrdinalIgnoreCase) &&
+                string.Equals(d.Version, source.Version, StringComparison.OrdinalIgnoreCase)))
+            return;
         targetVersions.Add(new VersionDetailEntity
         {
             ProjectCode = targetProjectCode,

@@ -342,8 +342,10 @@ public class CopilotLauncher : IAgentLauncher
 
     private static string BuildPathArgs(string projectPath)
     {
-        // Only double quotes are escaped. C:\a"b becomes -C "C:\a\"b".
+        // Double quotes are escaped, and trailing backslashes doubled so they do not escape the
+        // closing quote. C:\a"b becomes -C "C:\a\"b", and C:\ becomes -C "C:\\".
         var escapedPath = projectPath.Replace("\"", "\\\"");
+        escapedPath = System.Text.RegularExpressions.Regex.Replace(escapedPath, @"(\\+)$", "$1$1");
         return $"-C \"{escapedPath}\"";
     }
 

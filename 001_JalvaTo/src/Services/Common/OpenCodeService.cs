@@ -307,6 +307,8 @@ public class OpenCodeService : IAgentLauncher
     private static string BuildOpenCodePathArgs(string projectPath)
     {
         var escaped = projectPath.Replace("\"", "\\\"");
+        // Trailing backslashes are doubled so they do not escape the closing quote (C:\ gives "C:\\").
+        escaped = System.Text.RegularExpressions.Regex.Replace(escaped, @"(\\+)$", "$1$1");
         return $"\"{escaped}\"";
     }
 
