@@ -329,8 +329,9 @@ public class M06_VersionDetailViewModel : NotifyPropertyChangedBase
             if (e.PropertyName == nameof(RevisionDetailEntity.ReportFile))
                 UpdateReportFileExistence(entity);
 
-            // As with versions, renumbering alone does not mark the data as changed.
-            if (e.PropertyName != nameof(RevisionDetailEntity.RowNo))
+            // As with versions, renumbering alone does not mark the data as changed, and neither
+            // does the report existence check.
+            if (e.PropertyName != nameof(RevisionDetailEntity.RowNo) && e.PropertyName != nameof(RevisionDetailEntity.ReportFileExists))
                 SetDirty();
         };
     }
@@ -376,9 +377,8 @@ public class M06_VersionDetailViewModel : NotifyPropertyChangedBase
             RevisionDetails.SafeClear();
             foreach (var entity in filtered)
             {
-                // The flag is set before the subscription, so the check itself marks nothing dirty.
-                UpdateReportFileExistence(entity);
                 SubscribeToRevisionEntity(entity);
+                UpdateReportFileExistence(entity);
                 RevisionDetails.Add(entity);
             }
             OnPropertyChanged(nameof(RevisionDetails));

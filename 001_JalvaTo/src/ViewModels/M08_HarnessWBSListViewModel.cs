@@ -723,7 +723,8 @@ namespace JalvaTo.ViewModels
                 {
                     UpdateReportFileExistence(entity);
                 }
-                if (e.PropertyName != nameof(HarnessWbsDetailEntity.RowNo))
+                // The report existence check is not an edit, so it marks nothing dirty.
+                if (e.PropertyName != nameof(HarnessWbsDetailEntity.RowNo) && e.PropertyName != nameof(HarnessWbsDetailEntity.ReportFileExists))
                 {
                     SetDirty();
                 }
@@ -780,9 +781,8 @@ namespace JalvaTo.ViewModels
                 _trackingDetails.SafeClear();
                 foreach (var detail in details)
                 {
-                    // The flag is set before the subscription, so the check itself marks nothing dirty.
-                    UpdateReportFileExistence(detail);
                     SubscribeToTrackingEntity(detail);
+                    UpdateReportFileExistence(detail);
                     _trackingDetails.Add(detail);
                 }
                 OnPropertyChanged(nameof(TrackingDetails));
