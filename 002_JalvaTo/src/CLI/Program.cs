@@ -52,8 +52,8 @@ public static class Program
                 new LogService().Log("JalvaTo_CLI", "Start", "JalvaTo_CLI " + string.Join(" ", args));
                 var nl = "\r\n";
                 Console.Error.WriteLine(Localization.GetString("CLI_MSG001"));
-                Console.WriteLine($"{Localization.GetString("CLI_MSG002")}"
-                    + $"{nl}{"  " + Localization.GetString("CLI_MSG023")}"
+                Console.WriteLine(Localization.GetString("CLI_MSG002")
+                    + $"{nl}  {Localization.GetString("CLI_MSG023")}"
                     + $"{nl}  "
                     + $"{nl}{Localization.GetString("CLI_MSG003")}"
                     + $"{nl}{Localization.GetString("CLI_MSG006")}"
@@ -61,12 +61,12 @@ public static class Program
                     + $"{nl}{Localization.GetString("CLI_MSG017")}"
                     + $"{nl}{Localization.GetString("CLI_MSG008")}"
                     + $"{nl}{Localization.GetString("CLI_MSG013")}"
-                    + $"{nl}"
+                    + nl
                     + $"{nl}{Localization.GetString("CLI_MSG004")}"
                     + $"{nl}  JalvaTo_CLI \"C:\\MyProject\" --timeline_template \"ErrLog.md\""
                     + $"{nl}  JalvaTo_CLI \"C:\\MyProject\" --timeline_template \"Review.md\""
                     + $"{nl}  JalvaTo_CLI \"C:\\MyProject\" --timeline_template \"Review.md\" --targets \"ModuleA,ModuleB,ModuleC\""
-                    + $"{nl}"
+                    + nl
                     + $"{nl}{Localization.GetString("CLI_MSG005")}"
                     + $"{nl}  schtasks /create /tn \"JalvaTo_DailyErrLog\" /tr \"C:\\path\\to\\JalvaTo_CLI.exe \\\"C:\\MyProject\\\" --timeline_template ErrLog.md\" /sc daily /st 09:00");
                 new LogService().Log("JalvaTo_CLI", "End", "ヘルプ表示");
