@@ -3151,7 +3151,7 @@ namespace JalvaTo.ViewModels
 
         private void ShowHelp()
         {
-            JalvaTo.Services.Common.HelpService.Show("使用説明書_M02_Timelineログ表示.md");
+            JalvaTo.Services.Common.HelpService.Show(HelpFileNames.M02_TimelineLog);
         }
 
         private void ShowSearchDetail()

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
+using JalvaTo.Constants;
 using JalvaTo.Entities;
 using JalvaTo.Models.Common;
 using JalvaTo.Data;
@@ -323,7 +324,7 @@ namespace JalvaTo.ViewModels
             CommandManager.InvalidateRequerySuggested();
         }
 
-        private void ShowHelp() => HelpService.Show("使用説明書_M03_共有スキル一覧.md");
+        private void ShowHelp() => HelpService.Show(HelpFileNames.M03_CommonSkill);
 
         private M06_VersionDetailViewModel? _versionDetailVm;
         private M06_VersionDetailWindow? _versionDetailWindow;

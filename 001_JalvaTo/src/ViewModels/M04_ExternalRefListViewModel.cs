@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
+using JalvaTo.Constants;
 using JalvaTo.Data;
 using JalvaTo.Entities;
 using JalvaTo.Models.Common;
@@ -64,7 +65,7 @@ namespace JalvaTo.ViewModels
             LoadData();
         }
 
-        private void ShowHelp() => HelpService.Show("使用説明書_M04_参照プロジェクトフォルダ一覧.md");
+        private void ShowHelp() => HelpService.Show(HelpFileNames.M04_ExternalRef);
 
         public void RefreshData() => LoadData();
 

@@ -1,3 +1,4 @@
+using JalvaTo.Constants;
 using JalvaTo.Entities;
 using JalvaTo.Models;
 using JalvaTo.Services;
@@ -1011,7 +1012,7 @@ public class M05_HarnessViewModel : NotifyPropertyChangedBase
 
     void ShowHelp()
     {
-        HelpService.Show("使用説明書_M05_Harness.md");
+        HelpService.Show(HelpFileNames.M05_Harness);
     }
 
     //====================================

@@ -503,7 +503,7 @@ public class M06_VersionDetailViewModel : NotifyPropertyChangedBase
 
     private void ShowHelp()
     {
-        HelpService.Show("使用説明書_M06_Sessionコマンド_Skill改版明細.md");
+        HelpService.Show(HelpFileNames.M06_VersionDtl);
     }
 
     private void ShowExternalRef()

@@ -846,7 +846,7 @@ namespace JalvaTo.ViewModels
 
         private void ShowHelp()
         {
-            HelpService.Show("使用説明書_M07_テンプレート一覧.md");
+            HelpService.Show(HelpFileNames.M07_TemplateList);
         }
 
         /// <summary>

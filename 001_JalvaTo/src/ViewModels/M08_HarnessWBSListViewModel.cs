@@ -847,7 +847,7 @@ namespace JalvaTo.ViewModels
 
         private void ShowHelp()
         {
-            Services.Common.HelpService.Show("使用説明書_M08_ADR一覧.md");
+            Services.Common.HelpService.Show(HelpFileNames.M08_HarnessWBS);
         }
     }
 }

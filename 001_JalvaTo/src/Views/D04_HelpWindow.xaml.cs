@@ -52,7 +52,7 @@ public partial class D04_HelpWindow : Window
         // Tag equals _currentFile.
         SetButtonTags();
         // File names are given in their Japanese form and mapped to the current language.
-        ShowHelpFile(HelpFileNames.GetLocalized(initialFile ?? "使用説明書.md"));
+        ShowHelpFile(HelpFileNames.GetLocalized(initialFile ?? HelpFileNames.Default));
     }
 
     private string GetLocalizedFile(string jaName)
@@ -62,10 +62,10 @@ public partial class D04_HelpWindow : Window
 
     private void SetButtonTags()
     {
-        UserManualButton.Tag = this.GetLocalizedFile("使用説明書.md");
-        ArchitectureButton.Tag = this.GetLocalizedFile("アーキテクチャ構成.md");
-        ClassSpecButton.Tag = this.GetLocalizedFile("クラス仕様書.md");
-        ScreenSpecButton.Tag = this.GetLocalizedFile("画面仕様書.md");
+        UserManualButton.Tag = this.GetLocalizedFile(HelpFileNames.Default);
+        ArchitectureButton.Tag = this.GetLocalizedFile(HelpFileNames.Architecture);
+        ClassSpecButton.Tag = this.GetLocalizedFile(HelpFileNames.ClassSpec);
+        ScreenSpecButton.Tag = this.GetLocalizedFile(HelpFileNames.ScreenSpec);
     }
 
     private static void CleanupOldTempFiles()
