@@ -185,8 +185,7 @@ public class CommandFileService
     /// <returns>スキル拡張情報の一覧</returns>
     public List<SkillExtInfoEntity> LoadMeta(string projectPath, string projectCode)
     {
-        var svc = new CommonSkillService();
-        return svc.LoadByProject(projectPath, projectCode);
+        return new CommonSkillService().LoadByProject(projectPath, projectCode);
     }
 
     /// <summary>

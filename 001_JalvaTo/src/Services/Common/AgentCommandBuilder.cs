@@ -26,7 +26,7 @@ public static class AgentCommandBuilder
         }
 
         var built = Build(template, path, null, null);
-        if (!built.UsedPath & supportsWorkFolder)
+        if (!built.UsedPath && supportsWorkFolder)
         {
             return new ProjectCommandResult(built.Args, path);
         }
@@ -231,8 +231,8 @@ public static class AgentCommandBuilder
 
     private static string Quote(string value, bool flatten = false)
     {
-        var quoted = flatten ? Flatten(value) : value;
-        var escaped = System.Text.RegularExpressions.Regex.Replace(quoted, @"(\\*)""", "$1$1\\\"");
+        var text = flatten ? Flatten(value) : value;
+        var escaped = System.Text.RegularExpressions.Regex.Replace(text, @"(\\*)""", "$1$1\\\"");
         escaped = System.Text.RegularExpressions.Regex.Replace(escaped, @"(\\+)$", "$1$1");
         return "\"" + escaped + "\"";
     }

@@ -32,8 +32,8 @@ namespace JalvaTo.Services.Common
         /// on with its original casing as the command. Ids without an entry here, such as "agy",
         /// fall through to GenericAgentLauncher.
         /// </summary>
-        private static readonly System.Collections.Generic.Dictionary<string, Func<string, IAgentLauncher>> Factories
-            = new System.Collections.Generic.Dictionary<string, Func<string, IAgentLauncher>>(StringComparer.OrdinalIgnoreCase)
+        private static readonly Dictionary<string, Func<string, IAgentLauncher>> Factories
+            = new Dictionary<string, Func<string, IAgentLauncher>>(StringComparer.OrdinalIgnoreCase)
             {
                 ["opencode"] = cmd => new OpenCodeService(cmd),
                 ["codex"]    = cmd => new CodeXLauncher(cmd),

@@ -241,10 +241,10 @@ namespace JalvaTo.Services.Common
 
             if (setting != null && setting.SessionDeleteImpl == "C" && !string.IsNullOrWhiteSpace(setting.SessionDeleteArg))
             {
-                var command = AgentCommandBuilder.CombineWithOptions(setting.CommandOptions, AgentCommandBuilder.BuildArgs(setting.SessionDeleteArg, null, null, sessionId));
-                if (string.IsNullOrWhiteSpace(command)) return false;
-                var cli = _command + " " + command;
-                var psi = AgentCommandResolver.BuildRedirectStartInfo(_command, command);
+                var args = AgentCommandBuilder.CombineWithOptions(setting.CommandOptions, AgentCommandBuilder.BuildArgs(setting.SessionDeleteArg, null, null, sessionId));
+                if (string.IsNullOrWhiteSpace(args)) return false;
+                var cli = _command + " " + args;
+                var psi = AgentCommandResolver.BuildRedirectStartInfo(_command, args);
                 if (!string.IsNullOrEmpty(projectPath) && Directory.Exists(projectPath))
                     psi.WorkingDirectory = projectPath;
                 using var process = Process.Start(psi);

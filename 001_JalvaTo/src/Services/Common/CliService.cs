@@ -69,7 +69,7 @@ namespace JalvaTo.Services.Common
             if (!string.IsNullOrEmpty(projectPath))
             {
                 var log = new LogService();
-                var exeName = System.IO.Path.GetFileNameWithoutExtension(Environment.GetCommandLineArgs()[0]);
+                var exeName = Path.GetFileNameWithoutExtension(Environment.GetCommandLineArgs()[0]);
                 // Arguments containing spaces are wrapped in quotes only so that the logged
                 // command line reads as typed.
                 var quotedArgs = string.Join(" ", args.Select(a => a.Contains(' ') ? $"\"{a}\"" : a));
@@ -130,7 +130,7 @@ namespace JalvaTo.Services.Common
 
             var kbn = GetTemplateKbn(projectPath, templateName);
             if (string.IsNullOrEmpty(kbn))
-                kbn = System.IO.Path.GetFileNameWithoutExtension(templateName);
+                kbn = Path.GetFileNameWithoutExtension(templateName);
 
             // A non-empty --targets value replaces the template's own target list.
             var targetList = targets;

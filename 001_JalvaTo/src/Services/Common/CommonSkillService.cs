@@ -150,15 +150,15 @@ public class CommonSkillService
         var metaList = Json_SkillExtInfo.Load(projectPath);
         // Here the match is case-sensitive, unlike LoadAllMap. An entry whose code or name differs
         // only in case is appended as a new entry rather than updated.
-        var exists = metaList.FirstOrDefault(i => i.ProjectCode == entity.ProjectCode && i.SkillName == entity.SkillName);
-        if (exists != null)
+        var existing = metaList.FirstOrDefault(i => i.ProjectCode == entity.ProjectCode && i.SkillName == entity.SkillName);
+        if (existing != null)
         {
-            exists.Description = entity.Description;
-            exists.ReferenceProjectCode = entity.ReferenceProjectCode;
-            exists.Remarks = entity.Remarks;
-            exists.IsCommand = entity.IsCommand;
-            exists.IsCommon = entity.IsCommon;
-            exists.DependencySkills = entity.DependencySkills;
+            existing.Description = entity.Description;
+            existing.ReferenceProjectCode = entity.ReferenceProjectCode;
+            existing.Remarks = entity.Remarks;
+            existing.IsCommand = entity.IsCommand;
+            existing.IsCommon = entity.IsCommon;
+            existing.DependencySkills = entity.DependencySkills;
         }
         else
         {
@@ -401,8 +401,7 @@ public class CommonSkillService
     private static string? ResolvePathFromCode(string projectCode)
     {
         // The first registered folder with the code wins.
-        var service = new DataService();
-        return service.Load()
+        return new DataService().Load()
             .FirstOrDefault(f => string.Equals(f.ProjectCode, projectCode, StringComparison.OrdinalIgnoreCase))?.ResolvedPath;
     }
 

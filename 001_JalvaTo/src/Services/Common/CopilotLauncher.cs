@@ -193,7 +193,7 @@ public class CopilotLauncher : IAgentLauncher
             var parent = Path.GetDirectoryName(outputPath);
             if (!string.IsNullOrEmpty(parent))
                 Directory.CreateDirectory(parent);
-            JalvaTo.Tools.JsonHelper.Save(outputPath, exportObj);
+            JsonHelper.Save(outputPath, exportObj);
         }
         catch (Exception ex)
         {

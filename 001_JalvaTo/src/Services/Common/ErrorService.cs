@@ -32,7 +32,7 @@ public class ErrorService
                 lock (_writeLock)
                 {
                     using var fs = new FileStream(filePath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
-                    var bytes = System.Text.Encoding.UTF8.GetBytes(line);
+                    var bytes = Encoding.UTF8.GetBytes(line);
                     fs.Write(bytes, 0, bytes.Length);
                 }
                 break;

@@ -34,8 +34,8 @@ public class OpenCodeService : IAgentLauncher
         if (setting != null)
         {
             var cmd = AgentCommandBuilder.BuildProjectCommand(setting.ProjectFolderArg, path, setting.SupportsWorkFolder);
-            var opts = AgentCommandBuilder.CombineWithOptions(setting.CommandOptions, cmd.Args);
-            LaunchOpenCode(opts, "OpenProject", cmd.WorkingDirectory);
+            var args = AgentCommandBuilder.CombineWithOptions(setting.CommandOptions, cmd.Args);
+            LaunchOpenCode(args, "OpenProject", cmd.WorkingDirectory);
             return Task.CompletedTask;
         }
         // The fallback passes the path as a single quoted positional argument and sets no working
