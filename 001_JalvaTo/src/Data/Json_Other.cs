@@ -179,9 +179,9 @@ namespace JalvaTo.Data
                 // alone keeps working.
                 var path = Path.Combine(AppContext.BaseDirectory, DefaultFileName);
                 if (!File.Exists(path)) return new List<AgentSettingEntity>();
-                var text = JsonHelper.Deserialize<List<AgentSettingEntity>>(File.ReadAllText(path), path) ?? new List<AgentSettingEntity>();
-                NormalizeImplFields(text);
-                return text;
+                var defaults = JsonHelper.Deserialize<List<AgentSettingEntity>>(File.ReadAllText(path), path) ?? new List<AgentSettingEntity>();
+                NormalizeImplFields(defaults);
+                return defaults;
             }
             catch (Exception ex)
             {
@@ -476,7 +476,7 @@ namespace JalvaTo.Data
             // without migration.
             var repo = fileName == FileName
                 ? new JsonRepository(projectPath, FileName, OldFileName)
-                : new JsonRepository(projectPath, fileName, null!);  // プロジェクトごとのファイル名
+                : new JsonRepository(projectPath, fileName, null);  // プロジェクトごとのファイル名
             return repo.LoadList<HarnessWbsEntity>();
         }
         public static void Save(string projectPath, List<HarnessWbsEntity> data)
@@ -487,7 +487,7 @@ namespace JalvaTo.Data
         public static void Save(string projectPath, List<HarnessWbsEntity> data, string fileName)
         {
             // Saving never migrates, whatever the file name.
-            var repo = new JsonRepository(projectPath, fileName, null!);
+            var repo = new JsonRepository(projectPath, fileName, null);
             repo.EnsureDirectoryExists();
             repo.Save(data);
         }

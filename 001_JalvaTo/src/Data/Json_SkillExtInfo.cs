@@ -20,15 +20,15 @@ namespace JalvaTo.Data
         /// Saves always write this .jsonc path. The .json below is only passed to the repository as
         /// the older name.
         /// </summary>
-        private const string FileName = $@"timeline/SkillExtInfo.jsonc";
+        private const string FileName = @"timeline/SkillExtInfo.jsonc";
 
         /// <summary>リポジトリ直下に置かれていた旧形式（プロジェクト対応前）</summary>
         private static readonly JsonRepository LegacyRepo = new JsonRepository("SkillExtInfo.jsonc", "SkillExtInfo.json");
         
-        private const string OldFileName = $@"timeline/SkillExtInfo.json";
+        private const string OldFileName = @"timeline/SkillExtInfo.json";
 
         /// <summary>install 配下のみのデフォルト資産（timeline\SkillExtInfo.default.jsonc）</summary>
-        private const string DefaultFileName = $@"timeline/SkillExtInfo.default.jsonc";
+        private const string DefaultFileName = @"timeline/SkillExtInfo.default.jsonc";
 
         /// <summary>
         /// プロジェクトフォルダから SkillExtInfo を読み込む

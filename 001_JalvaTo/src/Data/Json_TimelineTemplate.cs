@@ -19,10 +19,10 @@ namespace JalvaTo.Data
         /// <summary>
         /// The main template file. Only this file gets the fallback to the .json name.
         /// </summary>
-        private const string FileName = $@"timeline/Template/Template.jsonc";
+        private const string FileName = @"timeline/Template/Template.jsonc";
 
         /// <summary>旧形式（JSON）</summary>
-        private const string OldFileName = $@"timeline/Template/Template.json";
+        private const string OldFileName = @"timeline/Template/Template.json";
 
         public static Dictionary<string, TimelineTemplate> LoadAll(string projectPath) =>
             Load(projectPath, FileName);

@@ -18,12 +18,12 @@ namespace JalvaTo.Data
         /// <summary>
         /// Saves always write this .jsonc path. The .json below is read only as a fallback.
         /// </summary>
-        private const string FileName = $@"timeline/SkillVersionDetail.jsonc";
+        private const string FileName = @"timeline/SkillVersionDetail.jsonc";
 
         /// <summary>リポジトリ直下に置かれていた旧形式（プロジェクト対応前）</summary>
         private static readonly JsonRepository LegacyRepo = new JsonRepository("SkillVersionDetail.jsonc", "VersionDetail.json");
         
-        private const string OldFileName = $@"timeline/SkillVersionDetail.json";
+        private const string OldFileName = @"timeline/SkillVersionDetail.json";
 
         /// <summary>
         /// プロジェクトフォルダの VersionDetail ファイルのパスを返す
@@ -73,11 +73,11 @@ namespace JalvaTo.Data
         {
             // Sorting by skill and then version, both ignoring case, makes list order irrelevant
             // to the comparison.
-            var se = entities.OrderBy(e => e.SkillName ?? string.Empty, StringComparer.OrdinalIgnoreCase)
+            var sortedEntities = entities.OrderBy(e => e.SkillName ?? string.Empty, StringComparer.OrdinalIgnoreCase)
                 .ThenBy(e => e.Version ?? string.Empty, StringComparer.OrdinalIgnoreCase).ToList();
-            var sd = defaults.OrderBy(e => e.SkillName ?? string.Empty, StringComparer.OrdinalIgnoreCase)
+            var sortedDefaults = defaults.OrderBy(e => e.SkillName ?? string.Empty, StringComparer.OrdinalIgnoreCase)
                 .ThenBy(e => e.Version ?? string.Empty, StringComparer.OrdinalIgnoreCase).ToList();
-            return JsonHelper.AreEqual(se, sd);
+            return JsonHelper.AreEqual(sortedEntities, sortedDefaults);
         }
 
         private static List<VersionDetailEntity>? TryLoadDefaults()

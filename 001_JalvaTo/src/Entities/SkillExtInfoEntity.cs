@@ -145,13 +145,13 @@ namespace JalvaTo.Entities
 		/// The value stored here is what ReferenceFolderExists and DisplayReferenceFolder test.
 		/// Setting it refreshes DisplayReferenceFolder and DisplayReferenceFolderExists.
 		/// </summary>
-		private string _referenceFolderPath = string.Empty;
+		private string _referenceProjectCode = string.Empty;
 		public string ReferenceProjectCode
 		{
-			get { return _referenceFolderPath; }
+			get { return _referenceProjectCode; }
 			set
 			{
-				_referenceFolderPath = value;
+				_referenceProjectCode = value;
 				OnPropertyChanged(nameof(ReferenceProjectCode));
 				OnPropertyChanged(nameof(DisplayReferenceFolder));
 				OnPropertyChanged(nameof(DisplayReferenceFolderExists));
@@ -209,8 +209,8 @@ namespace JalvaTo.Entities
 		}
 
 		[JsonIgnore]
-		public bool ReferenceFolderExists => !string.IsNullOrWhiteSpace(_referenceFolderPath)
-			&& Directory.Exists(_referenceFolderPath);
+		public bool ReferenceFolderExists => !string.IsNullOrWhiteSpace(_referenceProjectCode)
+			&& Directory.Exists(_referenceProjectCode);
 
 		/// <summary>
 		/// Compares the local Version against ImportedVersion using VersionHelper.IsNewerThan.
@@ -228,11 +228,11 @@ namespace JalvaTo.Entities
 		{
 			get
 			{
-				if (string.IsNullOrWhiteSpace(_referenceFolderPath))
+				if (string.IsNullOrWhiteSpace(_referenceProjectCode))
 				{
 					return _projectCode;
 				}
-				return _referenceFolderPath;
+				return _referenceProjectCode;
 			}
 		}
 

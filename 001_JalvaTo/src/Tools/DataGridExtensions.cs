@@ -61,9 +61,9 @@ public static class DataGridExtensions
 
         // True for a DataGridCheckBoxColumn, or for a press inside any CheckBox, such as one in a
         // template column.
-        var isComboOrCheckColumn = cell.Column is DataGridCheckBoxColumn
+        var isCheckBoxCell = cell.Column is DataGridCheckBoxColumn
             || (e.OriginalSource is DependencyObject source && VisualTreeHelperExtensions.FindVisualParent<CheckBox>(source) != null);
-        if (isComboOrCheckColumn)
+        if (isCheckBoxCell)
         {
             // Marking the press handled stops the grid and the CheckBox from acting on it, so the
             // value is toggled only once, in the deferred code below.
@@ -106,7 +106,7 @@ public static class DataGridExtensions
             {
                 // If a template contains both controls, the TextBox wins over the ComboBox.
                 var control = (DependencyObject?)VisualTreeHelperExtensions.FindVisualChild<TextBox>(cell)
-                    ?? (DependencyObject?)VisualTreeHelperExtensions.FindVisualChild<ComboBox>(cell);
+                    ?? VisualTreeHelperExtensions.FindVisualChild<ComboBox>(cell);
                 if (control is TextBox tb)
                 {
                     tb.Focus();
