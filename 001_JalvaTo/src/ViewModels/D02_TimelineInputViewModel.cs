@@ -442,7 +442,7 @@ public class D02_TimelineInputViewModel : NotifyPropertyChangedBase
     private void EnsureTimelineFolders()
     {
         if (_projectPath is null) return;
-        string timelinePath = Path.Combine(_projectPath!, "timeline");
+        string timelinePath = Path.Combine(_projectPath, "timeline");
         string[] subFolders = ["Abort", "Done", "Draft", "Log", "Ready", "Template", "handling"];
         if (!Directory.Exists(timelinePath))
         {

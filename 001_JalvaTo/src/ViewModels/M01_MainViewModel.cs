@@ -26,7 +26,7 @@ namespace JalvaTo.ViewModels;
 public class M01_MainViewModel : NotifyPropertyChangedBase
 {
     private readonly DataService _dataService = new();
-    private IAgentLauncher _openCodeService = AgentLauncherFactory.CreateDefault();
+    private IAgentLauncher _agentLauncher = AgentLauncherFactory.CreateDefault();
     private readonly CommandFileService _commandFileService = new();
     private readonly CommonSkillService _commonSkillService = new();
 
@@ -434,19 +434,19 @@ public class M01_MainViewModel : NotifyPropertyChangedBase
         // are skipped. Only the first clash is reported, for example "AB12（Alpha／Beta）", with the
         // earlier row's name first. The text is kept pending and appears only when
         // ShowPendingDuplicateWarning is called.
-        var preIdSeen = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        var nameByProjectCode = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         foreach (var f in ProjectFolders)
         {
             if (string.IsNullOrEmpty(f.ProjectCode))
                 continue;
 
-            if (preIdSeen.TryGetValue(f.ProjectCode, out var existingName))
+            if (nameByProjectCode.TryGetValue(f.ProjectCode, out var existingName))
             {
                 _pendingDuplicateWarning = string.Format(Messages.MSG_DUPLICATE_ID,
                     $"{f.ProjectCode}（{existingName}／{f.Name}）");
                 break;
             }
-            preIdSeen[f.ProjectCode] = f.Name;
+            nameByProjectCode[f.ProjectCode] = f.Name;
         }
 
         // Selection is restored by exact, case-sensitive Path match. When no row matches, the
@@ -658,20 +658,20 @@ public class M01_MainViewModel : NotifyPropertyChangedBase
                 var metaByName = entMeta.ToDictionary(m => m.SkillName, m => m);
 
                 var maxVersionByName = CommonSkillService.BuildMaxVersionLookup(SelectedProjectFolder.ResolvedPath);
-                var resolvedPathByCode = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                var projectCodeByResolvedPath = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 var displayNameByResolved = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                var resolvedPathByCodeFull = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                var displayNameByCodeFull = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                var resolvedPathByCode = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                var displayNameByCode = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 // Only folders with a project code are indexed; a later row with the same path or
                 // code overwrites an earlier one.
                 foreach (var folder in ProjectFolders)
                 {
                     if (!string.IsNullOrEmpty(folder.ProjectCode))
                     {
-                        resolvedPathByCode[folder.ResolvedPath] = folder.ProjectCode;
+                        projectCodeByResolvedPath[folder.ResolvedPath] = folder.ProjectCode;
                         displayNameByResolved[folder.ResolvedPath] = folder.Name;
-                        resolvedPathByCodeFull[folder.ProjectCode] = folder.ResolvedPath;
-                        displayNameByCodeFull[folder.ProjectCode] = folder.Name;
+                        resolvedPathByCode[folder.ProjectCode] = folder.ResolvedPath;
+                        displayNameByCode[folder.ProjectCode] = folder.Name;
                     }
                 }
 
@@ -691,7 +691,7 @@ public class M01_MainViewModel : NotifyPropertyChangedBase
                         // Metadata stores the referenced project's code. It becomes that project's
                         // resolved path when the project is listed. Otherwise the raw code is kept
                         // so it can still be shown.
-                        cmd.ReferenceFolderPath = resolvedPathByCodeFull.TryGetValue(ent.ReferenceProjectCode, out var rp)
+                        cmd.ReferenceFolderPath = resolvedPathByCode.TryGetValue(ent.ReferenceProjectCode, out var rp)
                             ? rp
                             : ent.ReferenceProjectCode;
                         cmd.Remarks = ent.Remarks;
@@ -750,7 +750,7 @@ public class M01_MainViewModel : NotifyPropertyChangedBase
                     // itself is shown.
                     if (!string.IsNullOrEmpty(cmd.ReferenceFolderPath)
                         && (displayNameByResolved.TryGetValue(cmd.ReferenceFolderPath, out var dispName)
-                            || displayNameByCodeFull.TryGetValue(cmd.ReferenceFolderPath, out dispName)))
+                            || displayNameByCode.TryGetValue(cmd.ReferenceFolderPath, out dispName)))
                     {
                         cmd.ReferenceFolderDisplayName = dispName;
                     }
@@ -1338,7 +1338,7 @@ public class M01_MainViewModel : NotifyPropertyChangedBase
                 setting.DefaultAgent = dialog.SelectedAgentId;
             }
             Json_Setting.Save(setting);
-            _openCodeService = AgentLauncherFactory.Create(dialog.SelectedAgentId ?? string.Empty);
+            _agentLauncher = AgentLauncherFactory.Create(dialog.SelectedAgentId ?? string.Empty);
         }
     }
 

@@ -165,11 +165,11 @@ namespace JalvaTo.ViewModels
                 new Services.Common.ErrorService().LogNoStop(ex, "M02.GetProjectAgentId.ProjectFolder");
             }
 
-            string base10 = string.Empty;
-            try { base10 = Json_Setting.Load().DefaultAgent; } catch (Exception ex) { new Services.Common.ErrorService().LogNoStop(ex, "M02.GetProjectAgentId.DefaultAgent"); }
-            if (!string.IsNullOrEmpty(base10))
+            string defaultAgent = string.Empty;
+            try { defaultAgent = Json_Setting.Load().DefaultAgent; } catch (Exception ex) { new Services.Common.ErrorService().LogNoStop(ex, "M02.GetProjectAgentId.DefaultAgent"); }
+            if (!string.IsNullOrEmpty(defaultAgent))
             {
-                return base10;
+                return defaultAgent;
             }
 
             return "opencode";
@@ -541,8 +541,7 @@ namespace JalvaTo.ViewModels
                     return;
                 }
                 // Only the body is used. The metadata part returned by Load is ignored here.
-                var (_, b) = TimelineReadyMetadata.Load(filePath);
-                body = b;
+                (_, body) = TimelineReadyMetadata.Load(filePath);
             }
             catch
             {
@@ -2017,7 +2016,7 @@ namespace JalvaTo.ViewModels
                     }
                 }
 
-                var fileEntity2 = TimelineFileEntity.Parse(fileName);
+                var reportFileEntity = TimelineFileEntity.Parse(fileName);
                 var handling = Json_TimelineHandling.Load(_projectPath, fileName);
                 var (meta, body) = TimelineReadyMetadata.Load(file);
                 // Each value prefers the handling file and then falls back to the report's
@@ -2034,14 +2033,14 @@ namespace JalvaTo.ViewModels
                 {
                     ReportFileName = fileName,
                     DateTime = File.GetLastWriteTime(file).ToString("yyyy-MM-dd HH:mm:ss"),
-                    Author = fileEntity2?.Tanto ?? "",
+                    Author = reportFileEntity?.Tanto ?? "",
                     Summary = body,
                     SourceChanges = "",
                     SpecChanges = "",
                     RuleChanges = "",
                     Folder = subFolder,
                     Flag = flag,
-                    FeatureId = !string.IsNullOrEmpty(featureId) ? featureId : fileEntity2?.FeatureId ?? "",
+                    FeatureId = !string.IsNullOrEmpty(featureId) ? featureId : reportFileEntity?.FeatureId ?? "",
                     ParentReportFileName = parentReport,
                     ControlNo = controlNo,
                     Remarks = remarks,

@@ -136,7 +136,7 @@ namespace JalvaTo.ViewModels
 
             // With no target code this is an empty lookup, so ImportedVersion keeps whatever
             // LoadAll supplied.
-            var latestVersionByName = !string.IsNullOrEmpty(_targetProjectCode)
+            var importedVersionByName = !string.IsNullOrEmpty(_targetProjectCode)
                 ? CommonSkillService.BuildMaxVersionLookup(_targetProjectPath, _targetProjectCode)
                 : new Dictionary<string, string>(System.StringComparer.OrdinalIgnoreCase);
 
@@ -147,9 +147,9 @@ namespace JalvaTo.ViewModels
                 items[i].ProjectFolderIdentifier = projectNameByCode.TryGetValue(items[i].ProjectCode, out var fname) ? fname : items[i].ProjectCode;
 
                 // 導入済バージョン：プロジェクト配下の非共有スキル情報ファイルからスキル名で検索
-                if (latestVersionByName.TryGetValue(items[i].SkillName, out var latestVer))
+                if (importedVersionByName.TryGetValue(items[i].SkillName, out var importedVer))
                 {
-                    items[i].ImportedVersion = latestVer;
+                    items[i].ImportedVersion = importedVer;
                 }
 
                 // 最新バージョン：共有スキルのフォルダコードキーに紐づくプロジェクトの「バージョン情報.json」から取得

@@ -304,10 +304,10 @@ public class M05_HarnessViewModel : NotifyPropertyChangedBase
                             // last '_'. "ABC_0012" records 12, so the next added rule gets
                             // ABC_0013. An Id whose suffix is not a number leaves the counter
                             // unchanged.
-                            if (int.TryParse(entity.Id.Split('_').LastOrDefault() ?? "0", out var num))
+                            if (int.TryParse(entity.Id.Split('_').LastOrDefault() ?? "0", out var idNumber))
                             {
-                                if (!_idCounters.TryGetValue(entity.Key1, out var cur) || num > cur)
-                                    _idCounters[entity.Key1] = num;
+                                if (!_idCounters.TryGetValue(entity.Key1, out var highest) || idNumber > highest)
+                                    _idCounters[entity.Key1] = idNumber;
                             }
                         }
                         current.Children.Add(existing);
@@ -995,7 +995,7 @@ public class M05_HarnessViewModel : NotifyPropertyChangedBase
             var mergedMarkdown = sb.ToString();
 
             // 一時ファイル名はGUIDで作成（Key1はファイル名に使わない）
-            var guid = $"{Guid.NewGuid()}";
+            var guid = Guid.NewGuid().ToString();
             var mdFile = Path.Combine(tempDir, guid + ".md");
             File.WriteAllText(mdFile, mergedMarkdown, Encoding.UTF8);
 
@@ -1057,10 +1057,10 @@ public class M05_HarnessViewModel : NotifyPropertyChangedBase
 
         // Raises the key's counter when the new number is higher, so later added rules do not
         // reuse it.
-        if (int.TryParse(newId.Split('_').LastOrDefault() ?? "0", out var num))
+        if (int.TryParse(newId.Split('_').LastOrDefault() ?? "0", out var idNumber))
         {
-            if (!_idCounters.TryGetValue(item.Key1, out var cur) || num > cur)
-                _idCounters[item.Key1] = num;
+            if (!_idCounters.TryGetValue(item.Key1, out var highest) || idNumber > highest)
+                _idCounters[item.Key1] = idNumber;
         }
 
         SetCodeFileMissingState(item);

@@ -370,12 +370,12 @@ public class M06_VersionDetailViewModel : NotifyPropertyChangedBase
     {
         if (_selectedItem != null)
         {
-            var filtered = _selectedItem.RevisionDetails;
-            for (var i = 0; i < filtered.Count; i++)
-                filtered[i].RowNo = i + 1;
+            var revisions = _selectedItem.RevisionDetails;
+            for (var i = 0; i < revisions.Count; i++)
+                revisions[i].RowNo = i + 1;
 
             RevisionDetails.SafeClear();
-            foreach (var entity in filtered)
+            foreach (var entity in revisions)
             {
                 SubscribeToRevisionEntity(entity);
                 UpdateReportFileExistence(entity);
@@ -541,10 +541,10 @@ public class M06_VersionDetailViewModel : NotifyPropertyChangedBase
             }
         }
         
-        var projectPath = Path.Combine(ProjectFolderPath, fileName);
-        if (File.Exists(projectPath))
+        var projectFilePath = Path.Combine(ProjectFolderPath, fileName);
+        if (File.Exists(projectFilePath))
         {
-            Process.Start(new ProcessStartInfo(projectPath) { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo(projectFilePath) { UseShellExecute = true });
             return;
         }
         

@@ -503,7 +503,7 @@ namespace JalvaTo.ViewModels
 
                 // The filter is set again on every reload. The sort is reset afterwards so rows
                 // show in the order added above rather than under a previous column sort.
-                CollectionViewSource.GetDefaultView(TemplateFiles).Filter = new Predicate<object>(TemplateFileFilter);
+                CollectionViewSource.GetDefaultView(TemplateFiles).Filter = TemplateFileFilter;
                 ResetDefaultSort();
             }
         }
@@ -604,7 +604,7 @@ namespace JalvaTo.ViewModels
             string templateFolder = TemplateFolderPath;
             Directory.CreateDirectory(templateFolder);
 
-            string _fileName;
+            string fileName;
             string filePath;
             while (true)
             {
@@ -615,16 +615,16 @@ namespace JalvaTo.ViewModels
                 dialog.Owner = Application.Current.MainWindow;
                 if (dialog.ShowDialog() != true)
                     return;
-                _fileName = dialog.FileName;
-                if (string.IsNullOrWhiteSpace(_fileName))
+                fileName = dialog.FileName;
+                if (string.IsNullOrWhiteSpace(fileName))
                     continue;
 
-                if (!_fileName.EndsWith(".md", StringComparison.OrdinalIgnoreCase))
+                if (!fileName.EndsWith(".md", StringComparison.OrdinalIgnoreCase))
                 {
-                    _fileName += ".md";
+                    fileName += ".md";
                 }
 
-                filePath = Path.Combine(templateFolder, _fileName);
+                filePath = Path.Combine(templateFolder, fileName);
                 if (!File.Exists(filePath))
                 {
                     break;
@@ -637,21 +637,21 @@ namespace JalvaTo.ViewModels
                     MessageBoxImage.Warning);
             }
 
-            File.WriteAllText(filePath, "# " + _fileName + "\n\n");
+            File.WriteAllText(filePath, "# " + fileName + "\n\n");
             Process.Start(new ProcessStartInfo(filePath) { UseShellExecute = true });
 
             // Add to collection and sort
             var entity = new TimelineTemplateFileEntity
             {
                 RowNo = TemplateFiles.Count + 1,
-                FileName = _fileName
+                FileName = fileName
             };
             // Inserted before the first row whose name compares greater, ignoring case: rows a.md,
             // c.md put b.md at index 1. RowNo is Count + 1 whatever the position.
             int insertIndex = 0;
             for (int i = 0; i < TemplateFiles.Count; i++)
             {
-                if (string.Compare(TemplateFiles[i].FileName, _fileName, StringComparison.OrdinalIgnoreCase) > 0)
+                if (string.Compare(TemplateFiles[i].FileName, fileName, StringComparison.OrdinalIgnoreCase) > 0)
                     break;
                 insertIndex = i + 1;
             }
@@ -665,8 +665,8 @@ namespace JalvaTo.ViewModels
         private IAgentLauncher ResolveAgentLauncher()
         {
             var projectConfigData = new DataService().LoadProjectFolder(_projectPath);
-            var model = projectConfigData.Agent;
-            return string.IsNullOrEmpty(model) ? AgentLauncherFactory.CreateDefault() : AgentLauncherFactory.Create(model);
+            var agentId = projectConfigData.Agent;
+            return string.IsNullOrEmpty(agentId) ? AgentLauncherFactory.CreateDefault() : AgentLauncherFactory.Create(agentId);
         }
 
         private async void OpenTemplateInAiAgent()
@@ -751,10 +751,9 @@ namespace JalvaTo.ViewModels
             if (SelectedItem == null) return;
 
             string cliExePath = Path.Combine(AppContext.BaseDirectory, "JalvaTo_CLI.exe");
-            string projectFolderName = _projectFolderName;
             // Same naming as in RegisterTaskSchedule, so both refer to the same task: project
             // folder name, hyphen, file name without extension.
-            string taskName = $"{projectFolderName}-{Path.GetFileNameWithoutExtension(SelectedItem.FileName)}";
+            string taskName = $"{_projectFolderName}-{Path.GetFileNameWithoutExtension(SelectedItem.FileName)}";
             string escapedProjectPath = _projectPath.Replace("\"", "\\\"");
             string escapedCliExePath = cliExePath.Replace("\"", "\\\"");
             string taskRunCommand = $"\\\"{escapedCliExePath}\\\" \\\"{escapedProjectPath}\\\" --timeline_template \\\"{SelectedItem.FileName}\\\"";
@@ -787,8 +786,7 @@ namespace JalvaTo.ViewModels
             using (CursorHelper.BeginWait())
             {
                 string cliExePath = Path.Combine(AppContext.BaseDirectory, "JalvaTo_CLI.exe");
-                string projectFolderName = _projectFolderName;
-                string taskName = $"{projectFolderName}-{Path.GetFileNameWithoutExtension(SelectedItem.FileName)}";
+                string taskName = $"{_projectFolderName}-{Path.GetFileNameWithoutExtension(SelectedItem.FileName)}";
                 // Inner quotes escaped as \" for schtasks, as in CopySchtasks (paths may hold spaces).
                 string taskRunCommand = $"\\\"{cliExePath}\\\" \\\"{_projectPath}\\\" --timeline_template \\\"{SelectedItem.FileName}\\\"";
                 

@@ -38,7 +38,7 @@ namespace JalvaTo.ViewModels
             LoadData();
         }
 
-        public JalvaTo.Tools.Captions Captions => JalvaTo.Tools.Captions.Default;
+        public Captions Captions => Captions.Default;
         public string WindowTitle => $"M10:{Captions.LBL1000}";
 
         /// <summary>更新ボタンアイコン（Listデータ更新）</summary>

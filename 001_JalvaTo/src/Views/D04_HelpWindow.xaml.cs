@@ -108,7 +108,7 @@ public partial class D04_HelpWindow : Window
             // Rewrites "](画面仕様書.md)" to "](<guid>.html)". The key is the whole target before
             // ".md", so "sub/a.md" or "a.md#x" never match a file name. Unknown targets are left
             // as they are.
-            var md2 = Regex.Replace(md, @"\]\(([^)]+)\.md\)",
+            var mdWithHtmlLinks = Regex.Replace(md, @"\]\(([^)]+)\.md\)",
                 match =>
                 {
                     var refFile = match.Groups[1].Value + ".md";
@@ -118,7 +118,7 @@ public partial class D04_HelpWindow : Window
                 }
             );
 
-            var html = this._converter.Convert(md2, this._docDir, 1200);
+            var html = this._converter.Convert(mdWithHtmlLinks, this._docDir, 1200);
             var tempPath = Path.Combine(this._tempDir, this._mdToHtml[fileName]);
             File.WriteAllText(tempPath, html, Encoding.UTF8);
         }
@@ -343,7 +343,7 @@ public partial class D04_HelpWindow : Window
 
             // Links to files in this export become in-page anchors; links to files outside it keep
             // their .md target.
-            var md2 = Regex.Replace(md, @"\]\(([^)]+)\.md\)",
+            var mdWithAnchorLinks = Regex.Replace(md, @"\]\(([^)]+)\.md\)",
                 match =>
                 {
                     var refName = match.Groups[1].Value;
@@ -352,7 +352,7 @@ public partial class D04_HelpWindow : Window
                         : match.Value;
                 }
             );
-            var dummyHtml = this._converter.Convert(md2, null, 1200);
+            var dummyHtml = this._converter.Convert(mdWithAnchorLinks, null, 1200);
             // Only the body is kept, so each converted file can be nested inside its own anchored
             // div.
             var bodyContent = ExtractBodyContent(dummyHtml);

@@ -162,7 +162,7 @@ namespace JalvaTo.Views
                 {
                     Content = fileName,
                     Tag = fileName,
-                    ToolTip = string.Format(Captions.Default.LBL0619),
+                    ToolTip = Captions.Default.LBL0619,
                     Width = 100
                 };
                 btn.Click += OnNavigate;
@@ -233,9 +233,9 @@ namespace JalvaTo.Views
         private void ShowErrorInBrowser(string message)
         {
             // Both the heading and the message are HTML-encoded before being placed in the markup.
-            var encodedMsg = WebUtility.HtmlEncode(Captions.Default.LBL0006);
+            var encodedHeading = WebUtility.HtmlEncode(Captions.Default.LBL0006);
             var html = $"<html><head><meta charset='utf-8'/></head><body style='font-family:sans-serif;padding:2em;color:#666;'>" +
-                       $"<h2>{encodedMsg}</h2><p>{WebUtility.HtmlEncode(message)}</p></body></html>";
+                       $"<h2>{encodedHeading}</h2><p>{WebUtility.HtmlEncode(message)}</p></body></html>";
             Browser.NavigateToString(html);
         }
 

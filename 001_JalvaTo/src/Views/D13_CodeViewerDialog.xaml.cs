@@ -33,7 +33,7 @@ namespace JalvaTo.Views
             if (File.Exists(codeFilePath))
             {
                 // プログラムソースをマークダウン化して表示(マークダウン変換)
-                var markdown = _converter.ConvertFile(codeFilePath, 1200);
+                var html = _converter.ConvertFile(codeFilePath, 1200);
 
                 // マークダウン化したファイルを一時保存
                 var tempDir = Path.Combine(Path.GetTempPath(), "JalvaTo", "CodeViewer");
@@ -42,7 +42,7 @@ namespace JalvaTo.Views
                 Directory.CreateDirectory(tempDir);
                 var tempFileName = "Code.html";
                 var tempFile = Path.Combine(tempDir, tempFileName);
-                File.WriteAllText(tempFile, markdown, Encoding.UTF8);
+                File.WriteAllText(tempFile, html, Encoding.UTF8);
 
                 // ブラウザコントロールで保存したマークダウンを表示
                 Browser.Navigate(new Uri(tempFile));

@@ -35,15 +35,15 @@ public class ParentReportFileInputColumn : DataGridColumn
             Mode = BindingMode.OneWay
         });
         // Text turns red only when ParentReportFileExists is exactly false.
-        var tigger = new DataTrigger
+        var trigger = new DataTrigger
         {
             Binding = new Binding(nameof(TimelineLogEntry.ParentReportFileExists)),
             Value = false,
         };
-        tigger.Setters.Add(new Setter(TextBlock.ForegroundProperty, Brushes.Red));
+        trigger.Setters.Add(new Setter(TextBlock.ForegroundProperty, Brushes.Red));
         textBlock.Style = new Style(typeof(TextBlock))
         {
-            Triggers = { tigger }
+            Triggers = { trigger }
         };
 
         return textBlock;

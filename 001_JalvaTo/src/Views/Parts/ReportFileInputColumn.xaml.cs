@@ -36,15 +36,15 @@ public class ReportFileInputColumn : DataGridColumn
             Mode = BindingMode.OneWay
         });
         // Text turns red only when ReportFileExists is exactly false.
-        var tigger = new DataTrigger
+        var trigger = new DataTrigger
         {
             Binding = new Binding(nameof(RevisionDetailEntity.ReportFileExists)),
             Value = false,
         };
-        tigger.Setters.Add(new Setter(TextBlock.ForegroundProperty, Brushes.Red));
+        trigger.Setters.Add(new Setter(TextBlock.ForegroundProperty, Brushes.Red));
         textBlock.Style = new Style(typeof(TextBlock))
         {
-            Triggers = { tigger }
+            Triggers = { trigger }
         };
 
         return textBlock;

@@ -36,15 +36,15 @@ public class RulesFileInputColumn : DataGridColumn
             Mode = BindingMode.OneWay
         });
         // Text turns red only when RulesFileExists is exactly false.
-        var tigger = new DataTrigger
+        var trigger = new DataTrigger
         {
             Binding = new Binding(nameof(HarnessWbsEntity.RulesFileExists)),
             Value = false,
         };
-        tigger.Setters.Add(new Setter(TextBlock.ForegroundProperty, Brushes.Red));
+        trigger.Setters.Add(new Setter(TextBlock.ForegroundProperty, Brushes.Red));
         textBlock.Style = new Style(typeof(TextBlock))
         {
-            Triggers = { tigger }
+            Triggers = { trigger }
         };
 
         return textBlock;
@@ -85,7 +85,7 @@ public class RulesFileInputColumn : DataGridColumn
     {
         if (sender is not FrameworkElement element) return;
         // Only HarnessWbsEntity rows can browse.
-        if (element.DataContext is not HarnessWbsEntity strage) return;
+        if (element.DataContext is not HarnessWbsEntity entity) return;
 
         var window = Window.GetWindow(element);
         var vm = window?.DataContext;
@@ -118,7 +118,7 @@ public class RulesFileInputColumn : DataGridColumn
             {
                 // Two extensions are stripped, so "login.rule.md" becomes "login.rule" and then
                 // "login"; "notes.md" becomes "notes".
-                strage.RulesFile = Path.GetFileNameWithoutExtension(Path.GetFileNameWithoutExtension(dialog.FileName));
+                entity.RulesFile = Path.GetFileNameWithoutExtension(Path.GetFileNameWithoutExtension(dialog.FileName));
         }
     }
 }
